@@ -51,17 +51,11 @@ internal partial class Workspace : Form {
   /// </summary>
   sealed class Symbol { public int Offset, Line; public string Name; public override string ToString() { return Line + "   " + Name; } }
 
-  async void Loaded(object sender, EventArgs e) { await Reload(); input.Focus(); }
   /// <summary>
   /// The prompt appears only when HasDrafts is true, and its default button is No. An in-flight
   /// model request is cancelled once closing goes ahead.
   /// </summary>
   void Close(object s, FormClosingEventArgs e) { if (HasDrafts && MessageBox.Show(this, "저장하지 않은 탭을 모두 닫을까요?", "작업실 종료", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { e.Cancel = true; return; } if (pending != null) pending.Cancel(); }
-  /// <summary>
-  /// The scan runs on the thread pool and cannot be cancelled. Afterwards, the graph node named
-  /// "signal" shows the file count and the total line count.
-  /// </summary>
-  async Task Reload() { project = await Task.Run(delegate { return new Project(projectRoot).Scan(CancellationToken.None); }); Visual v = Graph.ByName("signal"); if (v != null) v.Tag = "근거 " + project.Files.Count + "개 · 줄 " + project.TotalLines; Graph.Invalidate(); refresh.Text = "새로고침"; refresh.Enabled = true; }
 
   /// <summary>
   /// The previous model name is kept so it can be reselected. IndexOf returns -1 when that name is
@@ -167,7 +161,7 @@ internal partial class Workspace : Form {
     // Rescans the project, keeps only the listed hit paths that still exist, and builds an index
     // laid out from those paths. Busy is set here without a check, and the query text is cleared
     // and restored so it registers as changed.
-    mapOnly.Click += async delegate { busy = true; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = false; note.Text = "보이는 파일만 스캔 중…"; try { Project p = await Task.Run(delegate { return new Project(projectRoot).Scan(cancel.Token); }); var visible = hits.Items.OfType<Project.Hit>().Select(h => h.RelativePath).Where(pathName => p.Exists(pathName)).ToArray(); p = await Task.Run(() => p.WithLayout(visible)); index = p; note.Text = p.Status(); help.Text = "보이는 파일만 스캔했습니다. 전체 코드는 계속 검색할 수 있습니다."; string current = query.Text; if (!string.IsNullOrWhiteSpace(current)) { query.Text = ""; query.Text = current; } } catch (Exception ex) { note.Text = ex.Message; } finally { busy = false; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = true; } };
+    mapOnly.Click += async delegate { busy = true; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = false; note.Text = "보이는 파일만 스캔 중…"; try { Project p = await Task.Run(delegate { return new Project(projectRoot).Scan(cancel.Token); }); var visible = hits.Items.OfType<Project.Hit>().Select(h => h.Relative).Where(pathName => p.Exists(pathName)).ToArray(); p = await Task.Run(() => p.WithLayout(visible)); index = p; note.Text = p.Status(); help.Text = "보이는 파일만 스캔했습니다. 전체 코드는 계속 검색할 수 있습니다."; string current = query.Text; if (!string.IsNullOrWhiteSpace(current)) { query.Text = ""; query.Text = current; } } catch (Exception ex) { note.Text = ex.Message; } finally { busy = false; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = true; } };
     // Only checked hits are formatted into the reference block that is inserted as a draft.
     add.Click += delegate { if (hits.CheckedItems.Count == 0) { help.Text = "추가할 줄의 체크박스를 선택하세요."; return; } try { InsertDraft("참고 코드\n" + Project.Context(hits.CheckedItems.Cast<Project.Hit>())); dlg.Close(); } catch (Exception ex) { MessageBox.Show(dlg, ex.Message); } };
     dlg.CancelButton = close; dlg.ShowDialog(this); cancel.Cancel();

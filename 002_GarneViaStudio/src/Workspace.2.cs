@@ -174,7 +174,7 @@ internal partial class Workspace : Form
                 string seed = hits.SelectedIndex >= 0 ? hits.SelectedItem.ToString() : source.SelectedText;
                 if (string.IsNullOrWhiteSpace(seed)) { help.Text = "검색할 기준 심볼이나 코드 줄을 선택하세요."; return; }
                 string goal = "선택된 기준 코드와 같은 흐름·패턴·스타일을 사용하는 코드를 찾고, 7개 안팎의 관련 파일을 함께 고칠 계획을 세워 줘.\n기준 코드:\n" + (seed.Length > 5000 ? seed.Substring(0, 5000) + "\n…" : seed);
-                try { ReviewMany(dlg, index.RelatedGroup(seed), goal); }
+                try { ReviewMany(dlg, RepoMap.RankRelevant(index, seed, 6).ToArray(), goal); }
                 catch (Exception error) { MessageBox.Show(dlg, error.Message); }
             });
             Button refresh = ActionButton("새로고침", delegate
@@ -194,9 +194,9 @@ internal partial class Workspace : Form
                 busy = true; search_button.Enabled = false; note.Text = "소스 파일을 찾고 있습니다…"; hits.Items.Clear();
                 try
                 {
-                    index = await Project.OpenAsync(projectRoot, cancel.Token);
+                    index = await Task.Run(() => new Project(projectRoot).Scan(cancel.Token));
                     {
-                        stats = "  ·  " + index.Docs.Length + "편, " + index.Count + "줄"; note.Text = index.Root + stats;
+                        stats = "  ·  " + index.Docs.Count + "편, " + index.TotalLines + "줄"; note.Text = index.Root + stats;
                         string question = query.Text.Trim();
                         if (question.Length > 0) await search(hits.SelectedIndex);
                     }
@@ -234,23 +234,22 @@ internal partial class Workspace : Form
                 // The preview header combines the file name with the scan statistics; a
                 // highlighting failure is shown in the preview instead.
                 if (index == null || hits.SelectedIndex < 0) return; Project.Hit hit = index.Hits[hits.SelectedIndex];
-                try { string text = await index.HighlightAsync(hit, cancel.Token); preview.Text = index.Name(index.Docs[hit.DocumentIndex]) + stats + "\n\n" + text; }
+                try { string text = await index.HighlightAsync(hit, cancel.Token); preview.Text = index.Name(hit.Doc) + stats + "\n\n" + text; }
                 catch (Exception error) { preview.Text = error.Message; }
             };
             hits.DoubleClick += delegate
             {
                 if (index == null || hits.SelectedIndex < 0) return;
-                Project.Hit hit = index.Hits[hits.SelectedIndex]; SourceEdit doc = index.Docs[hit.DocumentIndex];
+                Project.Hit hit = index.Hits[hits.SelectedIndex]; SourceEdit doc = hit.Doc;
                 // Before opening, the file must still exist and its current bytes must hash to the
                 // cached BaseHash; any edit since the index was built forces a refresh instead of
                 // jumping to a stale line.
-                if (string.IsNullOrEmpty(doc.BasePath) || !File.Exists(doc.BasePath) || !string.Equals(SourceEdit.ContentHash(File.ReadAllBytes(doc.BasePath)), doc.BaseHash, StringComparison.Ordinal)) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 먼저 새로고침하세요."); return; }
+                if (!doc.IsCurrent()) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 먼저 새로고침하세요."); return; }
                 try
                 {
-                    CreateEditor(doc.BasePath);
-                    // The status bar shows the path and the hit's first line number once
-                    // CreateEditor returns.
-                    status.Text = doc.BasePath + ":" + hit.FirstLine;
+                    Read(doc.PathName); source.Select(hit.Start, hit.Length); source.ScrollToCaret();
+                    // The status bar shows the path and the hit's line number once Read returns.
+                    status.Text = doc.PathName + ":" + hit.Line;
                 } catch (Exception error) { MessageBox.Show(dlg, error.Message); }
             };
             Button approve = ActionButton("체크한 코드 질문에 추가", delegate
@@ -259,20 +258,18 @@ internal partial class Workspace : Form
                 // Checked rows are taken in list order and at most the first nine are used;
                 // further checked rows are dropped silently.
                 Project.Hit[] picked = hits.CheckedIndices.Cast<int>().Select(delegate (int i) { return index.Hits[i]; }).Take(9).ToArray();
-                SourceEdit[] all = picked.Select(delegate (Project.Hit j) { return index.Docs[j.DocumentIndex]; }).ToArray();
-                // The span is inclusive: FirstLine 10 to LastLine 359 counts 350 lines and passes,
-                // while LastLine 360 counts 351 and rejects the whole selection.
-                if (picked.Any(delegate (Project.Hit j) { return j.LastLine - j.FirstLine + 1 > 350; })) { MessageBox.Show(dlg, "한 번에 350줄을 넘는 항목은 선택할 수 없습니다. 더 좁은 결과를 고르세요."); return; }
+                SourceEdit[] all = picked.Select(delegate (Project.Hit j) { return j.Doc; }).ToArray();
+                // The span is inclusive, so a hit of one line always counts 1 and passes.
+                if (picked.Any(delegate (Project.Hit j) { return j.Line - j.Line + 1 > 350; })) { MessageBox.Show(dlg, "한 번에 350줄을 넘는 항목은 선택할 수 없습니다. 더 좁은 결과를 고르세요."); return; }
                 // Every source file behind the selection is rehashed from disk, so copied text
                 // comes only from files whose bytes still match the cache.
-                if (all.Any(delegate (SourceEdit d) { return string.IsNullOrEmpty(d.BasePath) || !File.Exists(d.BasePath) || !string.Equals(SourceEdit.ContentHash(File.ReadAllBytes(d.BasePath)), d.BaseHash, StringComparison.Ordinal); })) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 새로고침하세요."); return; }
+                if (all.Any(delegate (SourceEdit d) { return !d.IsCurrent(); })) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 새로고침하세요."); return; }
                 List<string> block = new List<string>();
-                // Each block starts with name:first-last followed by lines from Original.
-                // FirstLine is one-based, so FirstLine 10 and LastLine 12 copy Original[9] through
-                // Original[11].
+                // Each block starts with name:line-line followed by that line of the file.
+                // Line is one-based, so Line 10 copies line [9] of the split text.
                 for (int n = 0; n < picked.Length; ++n)
-                    block.Add(index.Name(all[n]) + ":" + picked[n].FirstLine + "-" + picked[n].LastLine + "\n" +
-                        string.Join("\n", all[n].Original, picked[n].FirstLine - 1, picked[n].LastLine - picked[n].FirstLine + 1));
+                    block.Add(index.Name(all[n]) + ":" + picked[n].Line + "-" + picked[n].Line + "\n" +
+                        string.Join("\n", all[n].Display.Split('\n'), picked[n].Line - 1, picked[n].Line - picked[n].Line + 1));
                 // Setting DialogResult closes the search dialog, and only once InsertDraft
                 // accepted the text.
                 try { InsertDraft(string.Join("\n", block.ToArray())); dlg.DialogResult = DialogResult.OK; }
@@ -426,9 +423,20 @@ internal partial class Workspace : Form
             // Saving starts disabled.
             Button save = ActionButton("체크한 수정안 승인 후 저장", null); save.Enabled = false;
             Button close = ActionButton("닫기", delegate { win.Close(); });
+            // ProposalDialog (Workspace.4.cs and Workspace.5.cs) holds the window's state and handlers.
+            ProposalDialog dialog = new ProposalDialog { owner = this, plan = plan, win = win, stop = stop, goal = goal, list = list, left = left, right = right, info = info,
+                first = first, last = last, share = share, bounds = (FlowLayoutPanel)first.Parent, generate = generate, save = save, cancel = close };
+            dialog.show = dialog.ShowSelected; dialog.adjust = dialog.ApplyRange;
+            list.SelectedIndexChanged += dialog.SelectionChanged;
+            first.ValueChanged += dialog.FirstChanged; last.ValueChanged += dialog.LastChanged;
+            apply.Click += dialog.ApplyLines; suggest.Click += dialog.ApplyFunction;
+            generate.Click += dialog.buildPlan; save.Click += dialog.Save;
+            right.TextChanged += dialog.DraftEdited;
+            win.FormClosing += dialog.Closing;
             // Closing the window cancels stop, whose lifetime matches this dialog.
             win.FormClosing += delegate { stop.Cancel(); };
-            layout.Controls.Add(Bar(generate, ActionButton("범위 다시 설정", null), ActionButton("변경 행 비교", null), save, close), 0, 7);
+            layout.Controls.Add(Bar(generate, ActionButton("범위 다시 설정", dialog.Rescope), ActionButton("변경 행 비교", dialog.CompareSides), save, close), 0, 7);
+            dialog.show();
             return win.ShowDialog(owner) == DialogResult.OK;
         }
     }
@@ -477,56 +485,14 @@ internal partial class Workspace : Form
             Button close = ActionButton("닫기", delegate { dlg.Close(); });
             layout.Controls.Add(info, 0, 0); layout.Controls.Add(diff, 0, 1); layout.Controls.Add(message, 0, 2);
             layout.Controls.Add(Bar(approve, close), 0, 3);
-            string expected = null; bool working = true;
+            // The holders of Workspace.5.cs read the staged state when the dialog appears, keep its
+            // raw fingerprint as expected and commit exactly that state after approval.
+            CommitReview review = new CommitReview { cancellation = new CommitCancellation { cancel = cancel }, window = new CommitWindow { win = dlg },
+                info = info, diff = diff, message = message, approve = approve, working = true, desk = this };
             dlg.FormClosing += delegate { cancel.Cancel(); };
-            dlg.Shown += delegate
-            {
-                // The diff is read on a thread-pool thread. The continuation also runs off the UI
-                // thread, so it checks that the dialog still exists and posts its updates through
-                // BeginInvoke.
-                Task.Run(delegate { return Dev.StagedDiff(projectRoot, cancel.Token); }, cancel.Token)
-                    .ContinueWith(delegate (Task<Dev.GitResult> task)
-                    {
-                        if (dlg.IsDisposed || dlg.Disposing) return;
-                        dlg.BeginInvoke(new Action(delegate
-                        {
-                            working = false;
-                            // A canceled or timed-out read leaves the dialog as it is.
-                            if (task.IsCanceled || cancel.IsCancellationRequested) return;
-                            if (task.IsFaulted) info.Text = "스테이징된 변경을 읽지 못했습니다.";
-                            else if (!task.Result.Ok) info.Text = "스테이징된 변경을 읽지 못했습니다: " + task.Result.Text;
-                            else
-                            {
-                                // expected keeps the exact diff text the user reviewed; approval
-                                // is possible only when it is non-empty.
-                                expected = task.Result.Text;
-                                diff.Text = task.Result.Text.Length == 0 ? "스테이징된 변경이 없습니다." : task.Result.Text;
-                                info.Text = "저장소 전체의 스테이징 내용을 검토하고 커밋 메시지를 입력하세요.";
-                                approve.Enabled = task.Result.Text.Length > 0;
-                                ToolTip tip = new ToolTip(); tip.SetToolTip(info, "로컬 커밋만 승인합니다. 푸시·강제 푸시·자격 증명 변경은 실행하지 않습니다.");
-                            }
-                        }));
-                    });
-            };
-            approve.Click += async delegate
-            {
-                // Committing requires ReadyOnDisk, a live token and a reviewed diff, then a
-                // non-empty message and a confirmation with No as the default.
-                if (!ReadyOnDisk() || cancel.IsCancellationRequested || string.IsNullOrEmpty(expected)) return;
-                if (message.Text.Trim().Length == 0) { MessageBox.Show(dlg, "커밋 메시지를 입력하세요."); return; }
-                if (MessageBox.Show(dlg, "로컬 Git 저장소 전체의 스테이징 변경입니다.\n이 로컬 저장소에만 커밋합니다. 다른 Git 저장소는 바뀌지 않습니다.", "로컬 Git 커밋", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                try
-                {
-                    // GitCommit receives the reviewed diff with the message and runs off the UI
-                    // thread. An exception is reported as a change in staged content and disables
-                    // approval.
-                    Dev.GitResult result = await Task.Run(delegate { return Dev.GitCommit(projectRoot, message.Text, expected); });
-                    // On success the approve button is disabled and the dialog closes. A failed
-                    // result leaves its text shown and approval still available.
-                    info.Text = result.Text; if (result.Ok) { approve.Enabled = false; dlg.DialogResult = DialogResult.OK; }
-                }
-                catch (Exception error) { info.Text = "승인에 사용한 스테이징 내용이 바뀌었습니다: " + error.Message; approve.Enabled = false; }
-            };
+            dlg.Shown += review.PrepareCommit;
+            approve.Click += review.ApproveCommit;
+            dlg.FormClosing += review.StopWhileWorking;
             dlg.ShowDialog(owner);
         }
     }

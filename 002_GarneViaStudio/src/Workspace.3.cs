@@ -4,7 +4,7 @@ internal partial class Workspace : System.Windows.Forms.Form
     {
         // The context is created before the guard checks so that its owner is set from the start.
         // It is filled in only once the project root and the saved plan are known.
-        PlannerContext context = new PlannerContext();
+        PlanContext context = new PlanContext();
         context.owner = this;
         // The planner opens only when nothing is pending and ReadyOnDisk returns true. Otherwise
         // it returns silently, with no message.
@@ -36,7 +36,7 @@ internal partial class Workspace : System.Windows.Forms.Form
             System.Windows.Forms.MessageBox.Show(this, ex.Message, "보관한 계획을 읽을 수 없습니다.");
             return;
         }
-        PlannerDialog dialog = new PlannerDialog();
+        PlanDialog dialog = new PlanDialog();
         dialog.context = context;
         dialog.win = Window("작업 계획  ·  " + context.root);
         try
@@ -44,12 +44,12 @@ internal partial class Workspace : System.Windows.Forms.Form
             // This CancellationTokenSource belongs to this method and reaches the page only
             // through cancel. The inner finally disposes it after ShowDialog returns, so work
             // started from the dialog must not outlive the window.
-            PlannerCancel cancel = new PlannerCancel();
+            PlanStop cancel = new PlanStop();
             cancel.stop = new System.Threading.CancellationTokenSource();
             try
             {
-                PlannerPage page = new PlannerPage();
-                page.cancel = cancel;
+                PlanEditor page = new PlanEditor();
+                page.stopper = cancel;
                 page.dialog = dialog;
                 page.context = context;
                 dialog.win.Size = new System.Drawing.Size(1140, 780);
@@ -152,30 +152,30 @@ internal partial class Workspace : System.Windows.Forms.Form
                 page.working = page.SetWorking;
                 page.refreshCount = page.RefreshCount;
                 page.refreshSteps = page.RefreshSteps;
-                page.tasks.SelectedIndexChanged += page.TaskSelected;
-                page.tasks.ItemCheck += page.TaskChecked;
-                page.stage.TextChanged += page.StageChanged;
-                page.goal.TextChanged += page.GoalChanged;
+                page.tasks.SelectedIndexChanged += page.StepSelected;
+                page.tasks.ItemCheck += page.StepChecked;
+                page.stage.TextChanged += page.StepEdited;
+                page.goal.TextChanged += page.Edited;
                 // This first refresh runs after the step-list and stage handlers are attached, so
                 // those handlers are already live while it runs.
                 page.refreshSteps();
                 page.add.Click += page.AddStep;
                 page.remove.Click += page.RemoveStep;
                 page.present = page.Present;
-                page.filesBox.SelectedIndexChanged += page.FileSelected;
-                page.filesBox.ItemCheck += page.FileChecked;
-                page.search = page.SearchAsync;
+                page.filesBox.SelectedIndexChanged += page.ShowDetail;
+                page.filesBox.ItemCheck += page.ToggleReference;
+                page.search = page.Search;
                 // Shown is hooked before ShowDialog, so the page's start-up work runs once the
                 // window first appears.
-                dialog.win.Shown += page.WindowShown;
-                page.rank.Click += page.RankClicked;
-                page.ai.Click += page.AiClicked;
-                page.save.Click += page.SaveClicked;
-                page.report.Click += page.ReportClicked;
-                page.erase.Click += page.EraseClicked;
-                page.use.Click += page.UseClicked;
-                page.open.Click += page.OpenClicked;
-                dialog.win.FormClosing += page.WindowClosing;
+                dialog.win.Shown += page.RefreshClicked;
+                page.rank.Click += page.FindClicked;
+                page.ai.Click += page.SuggestSteps;
+                page.save.Click += page.SavePlan;
+                page.report.Click += page.ExportReport;
+                page.erase.Click += page.DeletePlan;
+                page.use.Click += page.SendStep;
+                page.open.Click += page.OpenFile;
+                dialog.win.FormClosing += page.ConfirmClose;
                 // ShowDialog blocks here until the window closes, with Workspace as its owner.
                 // FormClosing is attached just before this, so the page can act when the window
                 // closes.

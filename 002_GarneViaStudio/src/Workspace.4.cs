@@ -17,6 +17,21 @@ using System.Windows.Forms;
 
 partial class Workspace : Form
 {
+    // 검색 창의 상태와 이벤트 처리.
+    sealed class SearchPage
+    {
+        public Workspace main;
+        public TaskWindow host;
+        public (string root, CancellationTokenSource cancel) session;
+        public Project index;
+        public bool busy;
+        public string stats;
+        public TextBox query, replace;
+        public CheckedListBox hits;
+        public RichTextBox preview;
+        public Label note, help;
+        public Func<Task> scan;
+
     async Task BuildIndex()
     {
         // A load requested while another operation runs is dropped, not queued.
@@ -30,7 +45,7 @@ partial class Workspace : Form
             // The token is read here on the UI thread, so the background load observes
             // cancellation through session.cancel.
             CancellationToken token = session.cancel.Token;
-            loaded = await Task.Run(() => Project.Load(session.root, token, AiJob.AuthSignature()));
+            loaded = await Task.Run(() => new Project(session.root).Scan(token));
         }
         catch (Exception ex) { if (!host.dlg.IsDisposed) note.Text = ex.Message; return; }
         finally { busy = false; }
@@ -112,6 +127,7 @@ partial class Workspace : Form
         if (index == null || busy) return;
         try { if (main.ReviewMany(host.dlg, hits.CheckedItems.Cast<Project.Hit>().ToArray(), "")) await scan(); }
         catch (Exception ex) { MessageBox.Show(host.dlg, ex.Message, "선택 확인"); }
+    }
     }
 
     // 수정안 창의 상태와 이벤트 처리.

@@ -18,7 +18,7 @@ using System.Windows.Forms;
 
 internal partial class Workspace : Form
 {
-    private sealed partial class PlanGeneration
+    sealed partial class ProposalDialog
     {
         public async void buildPlan(object sender, EventArgs e)
         {
@@ -32,34 +32,34 @@ internal partial class Workspace : Form
             if (string.IsNullOrWhiteSpace(goal.Text)) { goal.Focus(); return; }
             // Confirmation is asked only when at least one draft already exists, because a new run
             // overwrites every draft.
-            if (planScope.plan.Any(x => x.Draft != null) && MessageBox.Show(windowScope.win, "작성한 수정안을 버리고 다시 생성할까요?", "다시 생성",
+            if (plan.Any(x => x.Draft != null) && MessageBox.Show(win, "작성한 수정안을 버리고 다시 생성할까요?", "다시 생성",
                 MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             generating = true; bounds.Enabled = false; goal.ReadOnly = true;
             save.Enabled = generate.Enabled = list.Enabled = false;
             cancel.Text = "중지";
             // All drafts and checks are cleared before the run starts, so a stopped run never
             // leaves an older draft checked for saving.
-            for (int index = 0; index < planScope.plan.Length; index++)
+            for (int index = 0; index < plan.Length; index++)
             {
-                planScope.plan[index].Draft = null;
+                plan[index].Draft = null;
                 list.SetItemChecked(index, false);
             }
             try
             {
                 // Files are generated one at a time, and each request waits for the one before it;
                 // with five files the status reads "1 / 5" up to "5 / 5".
-                for (int index = 0; index < planScope.plan.Length; index++)
+                for (int index = 0; index < plan.Length; index++)
                 {
                     list.SelectedIndex = index;
                     show();
-                    info.Text = (index + 1) + " / " + planScope.plan.Length + "   ·   " + planScope.plan[index];
+                    info.Text = (index + 1) + " / " + plan.Length + "   ·   " + plan[index];
                     // Each instruction is built from the whole plan, the trimmed goal and the
                     // share option, not only from the current file.
-                    await planScope.plan[index].Generate(planScope.settings.models.Text,
-                        Proposal.Instruction(planScope.plan[index], planScope.plan, goal.Text.Trim(), share.Checked), stopScope.stop.Token);
+                    await plan[index].Generate(owner.models.Text,
+                        Proposal.Instruction(plan[index], plan, goal.Text.Trim(), share.Checked), stop.Token);
                     // This catches a stop that arrives after Generate has returned without
                     // throwing, so no later file is started.
-                    stopScope.stop.Token.ThrowIfCancellationRequested();
+                    stop.Token.ThrowIfCancellationRequested();
                     show();
                 }
                 info.Text = "각 파일의 수정안을 검토하고 적용할 파일만 체크하세요.";
@@ -69,7 +69,7 @@ internal partial class Workspace : Form
             {
                 // A cancelled run and a real error both end here, and the token state decides
                 // which message is shown.
-                info.Text = stopScope.stop.IsCancellationRequested ? "생성을 취소했습니다. 저장하지 않았습니다." : failure.Message;
+                info.Text = stop.IsCancellationRequested ? "생성을 취소했습니다. 저장하지 않았습니다." : failure.Message;
             }
             finally
             {
@@ -78,7 +78,7 @@ internal partial class Workspace : Form
                 generating = false; bounds.Enabled = !save.Enabled; goal.ReadOnly = save.Enabled;
                 // The same token source is used again on the next run, so once it is cancelled,
                 // generation stays disabled.
-                generate.Enabled = !stopScope.stop.IsCancellationRequested;
+                generate.Enabled = !stop.IsCancellationRequested;
                 cancel.Text = "닫기"; list.Enabled = true; show();
             }
         }
@@ -298,7 +298,7 @@ internal partial class Workspace : Form
             repair.Enabled = run.Enabled = choices.Enabled = false;
             try
             {
-                bool saved = await desk.Repair(window.dlg, output.Text, output.SelectedText);
+                bool saved = await desk.ReviewFailure(window.dlg, output.Text, output.SelectedText);
                 // The dialog may be closed during the await, so no control is touched after that.
                 if (window.dlg.IsDisposed) return;
                 // Repair stays off after a draft is saved until a new run sets it from the exit

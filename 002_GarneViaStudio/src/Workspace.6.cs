@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using GarneViaStudio;
 
 internal partial class Workspace : Form
 {
@@ -26,14 +27,16 @@ internal partial class Workspace : Form
     /// await whether the owner was disposed; if so it returns false without showing anything. The
     /// dialog lets the user switch between log hits and search results in one list. The method
     /// returns true only when the dialog ends with DialogResult.OK, which the shown code leaves to
-    /// ConfirmHits.
+    /// SelectTargets.
     /// </summary>
     private async Task<bool> ReviewFailure(Form owner, string log, string selectedLog)
     {
         if (models.SelectedIndex < 0) throw new InvalidOperationException("로컬 모델을 선택한 후 다시 시도하세요.");
         Project project = await Task.Run<Project>(LoadProject);
         if (owner.IsDisposed) return false;
-        List<Project.Hit> candidates = await Task.Run(() => LogHits(project, log, selectedLog));
+        LocatorScope scope = new LocatorScope { project = project, desk = this, log = log, selectedLog = selectedLog };
+        List<Project.Hit> candidates = await Task.Run(() => scope.Locate());
+        scope.candidates = candidates;
         if (owner.IsDisposed) return false;
         using (Form win = Window("실패 위치 검토  ·  " + project.Root))
         {
@@ -51,12 +54,13 @@ internal partial class Workspace : Form
             rows.Controls.Add(hits, 0, 2);
             rows.Controls.Add(preview, 0, 3);
             // Picking a hit loads its code into the read-only preview through ShowHit.
-            hits.SelectedIndexChanged += delegate { ShowHit(project, hits, preview); };
+            LocatorView view = new LocatorView { window = new LocatorWindow { scope = scope, win = win }, scope = scope, info = info, search = search, hits = hits, preview = preview };
+            hits.SelectedIndexChanged += view.ShowHit;
             // The log hits, the search results and the "back to log positions" button all go
             // through fill, so they share the one checked list.
-            Action<List<Project.Hit>> fill = delegate(List<Project.Hit> list) { ListHits(hits, list); };
+            Action<List<Project.Hit>> fill = view.fill = view.Fill;
             if (candidates.Count != 0) fill(candidates);
-            Button find = ActionButton("프로젝트 검색", null);
+            Button find = view.find = ActionButton("프로젝트 검색", null);
             // The search runs off the UI thread, and the button stays disabled so searches cannot
             // overlap. Each UI update checks win.IsDisposed, because the dialog may close before
             // the search ends. Errors go to the caption label and are not raised from the async
@@ -66,7 +70,7 @@ internal partial class Workspace : Form
                 if (string.IsNullOrWhiteSpace(query)) return;
                 find.Enabled = false;
                 try {
-                    List<Project.Hit> found = await Task.Run(() => SearchHits(project, query));
+                    List<Project.Hit> found = await Task.Run(() => new LocatorView.Search { view = view, window = view.window, scope = scope, query = query }.Find());
                     if (!win.IsDisposed) fill(found);
                 }
                 catch (Exception ex) {
@@ -79,7 +83,7 @@ internal partial class Workspace : Form
             // Pressing Enter in the dialog starts a search rather than confirming the review.
             win.AcceptButton = find;
             rows.Controls.Add(Bar(new Control[] { search, find, ActionButton("로그 위치로 돌아가기", delegate { fill(candidates); }) }), 0, 1);
-            Button review = ActionButton("수정 범위와 지시 검토", delegate { ConfirmHits(win, hits, selectedLog); });
+            Button review = ActionButton("수정 범위와 지시 검토", view.SelectTargets);
             rows.Controls.Add(Bar(new Control[] {
                 review,
                 ActionButton("취소", delegate { win.Close(); }),
@@ -152,7 +156,7 @@ internal partial class Workspace : Form
 
     private async void SuggestClick(object sender, EventArgs e)
     {
-        await SuggestEdit();
+        await RewriteSelectionAsync();
     }
 
     private async void PromptKeyDown(object sender, KeyEventArgs e)
@@ -162,7 +166,7 @@ internal partial class Workspace : Form
         if (!e.Control || e.KeyCode != Keys.Return) return;
         e.SuppressKeyPress = true;
         if (pending != null) return;
-        await Ask();
+        await AskAsync();
     }
 
     private async void AskClick(object sender, EventArgs e)
@@ -172,7 +176,7 @@ internal partial class Workspace : Form
             pending.Cancel();
             return;
         }
-        await Ask();
+        await AskAsync();
     }
 
     private sealed class PlanContext
@@ -187,7 +191,7 @@ internal partial class Workspace : Form
         public PlanContext context;
         public Form win;
 
-        public void Close(object sender, EventArgs e)
+        public void CloseWindow(object sender, EventArgs e)
         {
             win.Close();
         }

@@ -15,9 +15,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using GarneViaStudio;
 
 partial class Workspace : Form {
-    private sealed partial class cl {
+    private sealed partial class PlanEditor {
         public void Present(List<SourceEdit> docs) {
             listed = docs;
             // While `loading` is set, `ToggleReference` ignores check changes, so rebuilding the
@@ -25,7 +26,7 @@ partial class Workspace : Form {
             loading = true;
             filesBox.Items.Clear(); detail.Clear();
             foreach (var doc in listed)
-                filesBox.Items.Add(index.Name(doc), vi.plan.References.Contains(index.Name(doc)));
+                filesBox.Items.Add(index.Name(doc), context.plan.References.Contains(index.Name(doc)));
             if (listed.Count > 0) filesBox.SelectedIndex = 0;
             // Shows the branch, the total file count and the shown count, and adds a suffix when
             // `index.Limited` is set.
@@ -44,8 +45,8 @@ partial class Workspace : Form {
         public void ToggleReference(object s, ItemCheckEventArgs e) {
             if (loading) return;
             string name = index.Name(listed[e.Index]);
-            vi.plan.References.Remove(name);
-            if (e.NewValue == CheckState.Checked) vi.plan.References.Add(name);
+            context.plan.References.Remove(name);
+            if (e.NewValue == CheckState.Checked) context.plan.References.Add(name);
             dirty = true;
         }
 
@@ -53,11 +54,11 @@ partial class Workspace : Form {
             working(true);
             try {
                 string term = goal.Text.Trim();
-                var token = vg.stop.Token;
+                var token = stopper.stop.Token;
                 // The scan and the link map are built only once. `index` is set only after both
                 // succeed, so a failed build leaves it null and the next search tries again.
                 if (index == null) {
-                    var scanned = await Task.Run(() => new Project(vi.root).Scan(token));
+                    var scanned = await Task.Run(() => new Project(context.root).Scan(token));
                     map = await Task.Run(() => new LinkMap(scanned, token));
                     index = scanned;
                 }
@@ -70,13 +71,13 @@ partial class Workspace : Form {
                 // Checked references come first, and `Distinct` drops repeats. With references [A]
                 // and results [B, A], the list is [A, B], so checked files stay visible even when
                 // the search misses them.
-                Present(index.Docs.Where(d => vi.plan.References.Contains(index.Name(d))).Concat(docs).Distinct().ToList());
+                Present(index.Docs.Where(d => context.plan.References.Contains(index.Name(d))).Concat(docs).Distinct().ToList());
             } catch (Exception e) { info.Text = e.Message; }
             finally {
                 working(false);
                 // `ConfirmClose` cancels a close made while busy and only requests a stop, so the
                 // window is closed here once the work ends.
-                if (vg.stop.IsCancellationRequested) vh.win.Close();
+                if (stopper.stop.IsCancellationRequested) dialog.win.Close();
             }
         }
 
@@ -89,82 +90,82 @@ partial class Workspace : Form {
         }
 
         public async void SuggestSteps(object sender, EventArgs e) {
-            if (vi.vd.models.SelectedIndex < 0 || index == null || goal.Text.Trim().Length == 0) {
+            if (context.owner.models.SelectedIndex < 0 || index == null || goal.Text.Trim().Length == 0) {
                 info.Text = "목표와 프로젝트, 로컬 모델을 확인하세요.";
                 return;
             }
             // The user is asked before replacing steps only when steps already exist.
-            if (vi.plan.Steps.Count != 0 && MessageBox.Show(vh.win, "단계와 체크 상태를 새 제안으로 바꿀까요? 저장 전까지 보관본은 유지됩니다.", "계획 생성", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+            if (context.plan.Steps.Count != 0 && MessageBox.Show(dialog.win, "단계와 체크 상태를 새 제안으로 바꿀까요? 저장 전까지 보관본은 유지됩니다.", "계획 생성", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             working(true); info.Text = "로컬 AI가 순서를 제안하고 있습니다…";
             try {
                 // Checked positions map into `listed`, which `Present` keeps aligned with the list
                 // items.
                 SourceEdit[] references = filesBox.CheckedIndices.Cast<int>().Select(i => listed[i]).ToArray();
                 if (references.Any(d => !d.IsCurrent())) throw new IOException("참고 파일이 바뀌었습니다. 계획 창을 다시 여세요.");
-                using (var limit = CancellationTokenSource.CreateLinkedTokenSource(vg.stop.Token)) {
+                using (var limit = CancellationTokenSource.CreateLinkedTokenSource(stopper.stop.Token)) {
                     // The linked source stops generation after four minutes or when the dialog's
                     // stop token is cancelled, whichever comes first.
                     limit.CancelAfter(TimeSpan.FromMinutes(4));
-                    vi.plan.Steps = await WorkPlan.Generate(vi.vd.models.Text, goal.Text.Trim(), map.Context(references), limit.Token);
+                    context.plan.Steps = await WorkPlan.Generate(context.owner.models.Text, goal.Text.Trim(), map.Context(references), limit.Token);
                 }
                 // The old completion marks are cleared because they belonged to the replaced
                 // steps.
-                vi.plan.Completed.Clear();
+                context.plan.Completed.Clear();
                 dirty = true;
                 refreshSteps();
                 info.Text = "단계를 선택하고 아래에서 수정한 뒤 저장하세요. 계획만으로 명령이 실행되지는 않습니다.";
             } catch (Exception ex) { info.Text = "계획 생성 중단 · " + ex.Message; }
             finally {
                 working(false);
-                if (vg.stop.IsCancellationRequested) vh.win.Close();
+                if (stopper.stop.IsCancellationRequested) dialog.win.Close();
             }
         }
 
         public void SavePlan(object sender, EventArgs e) {
-            vi.plan.Goal = goal.Text.Trim();
+            context.plan.Goal = goal.Text.Trim();
             // Saving is refused when the goal is empty or any step is blank.
-            if (vi.plan.Goal.Length == 0 || vi.plan.Steps.Any(string.IsNullOrWhiteSpace)) {
+            if (context.plan.Goal.Length == 0 || context.plan.Steps.Any(string.IsNullOrWhiteSpace)) {
                 info.Text = "목표와 각 단계에 내용을 입력하세요.";
                 return;
             }
             try {
-                vi.plan.Save(vi.root);
+                context.plan.Save(context.root);
                 dirty = false;
-                vi.vd.RefreshPlanBadge();
+                context.owner.RefreshPlanBadge();
                 info.Text = "현재 Windows 계정으로 암호화해 저장했습니다.";
-            } catch (Exception ex) { MessageBox.Show(vh.win, ex.Message); }
+            } catch (Exception ex) { MessageBox.Show(dialog.win, ex.Message); }
         }
 
         public void ExportReport(object sender, EventArgs e) {
             // Export needs a saved, non-empty plan. The report is written as plain UTF-8 text,
             // without encryption.
-            if (dirty || vi.plan.Goal.Length == 0) {
+            if (dirty || context.plan.Goal.Length == 0) {
                 info.Text = "먼저 계획을 저장하세요.";
                 return;
             }
             using (var dialog = new SaveFileDialog { Filter = "일반 텍스트 보고서 (*.md)|*.md", FileName = "GarneVia-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".md", Title = "목표와 파일명, 작업 기록을 암호화 없이 저장합니다" }) {
-                if (dialog.ShowDialog(vh.win) != DialogResult.OK) return;
+                if (dialog.ShowDialog(this.dialog.win) != DialogResult.OK) return;
                 try {
-                    File.WriteAllText(dialog.FileName, vi.plan.Report(vi.root), Encoding.UTF8);
+                    File.WriteAllText(dialog.FileName, context.plan.Report(context.root), Encoding.UTF8);
                     info.Text = "보고서를 저장했습니다.";
-                } catch (Exception ex) { MessageBox.Show(vh.win, ex.Message); }
+                } catch (Exception ex) { MessageBox.Show(this.dialog.win, ex.Message); }
             }
         }
 
         public void DeletePlan(object sender, EventArgs e) {
-            if (MessageBox.Show(vh.win, "현재 프로젝트의 계획과 작업 기록을 삭제할까요?", "계획 삭제", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            if (MessageBox.Show(dialog.win, "현재 프로젝트의 계획과 작업 기록을 삭제할까요?", "계획 삭제", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             try {
-                WorkPlan.Clear(vi.root);
-                vi.plan = new WorkPlan();
+                WorkPlan.Clear(context.root);
+                context.plan = new WorkPlan();
                 goal.Clear();
                 refreshSteps();
                 // The list is presented again so its check marks follow the new plan, which starts
                 // with no references.
                 if (index != null) Present(listed);
                 dirty = false;
-                vi.vd.RefreshPlanBadge();
+                context.owner.RefreshPlanBadge();
                 info.Text = "계획을 삭제했습니다.";
-            } catch (Exception ex) { MessageBox.Show(vh.win, ex.Message); }
+            } catch (Exception ex) { MessageBox.Show(dialog.win, ex.Message); }
         }
 
         public void SendStep(object sender, EventArgs e) {
@@ -175,9 +176,9 @@ partial class Workspace : Form {
                 return;
             }
             try {
-                vi.vd.InsertDraft(vi.plan.Goal + "\n현재 단계  " + vi.plan.Steps[tasks.SelectedIndex]);
-                vh.win.Close();
-            } catch (Exception ex) { MessageBox.Show(vh.win, ex.Message); }
+                context.owner.InsertDraft(context.plan.Goal + "\n현재 단계  " + context.plan.Steps[tasks.SelectedIndex]);
+                dialog.win.Close();
+            } catch (Exception ex) { MessageBox.Show(dialog.win, ex.Message); }
         }
 
         public void OpenFile(object sender, EventArgs e) {
@@ -186,19 +187,19 @@ partial class Workspace : Form {
                 return;
             }
             try {
-                vi.vd.Read(listed[filesBox.SelectedIndex].PathName);
-                vh.win.Close();
-            } catch (Exception ex) { MessageBox.Show(vh.win, ex.Message); }
+                context.owner.Read(listed[filesBox.SelectedIndex].PathName);
+                dialog.win.Close();
+            } catch (Exception ex) { MessageBox.Show(dialog.win, ex.Message); }
         }
 
         public void ConfirmClose(object s, FormClosingEventArgs e) {
             // While busy, closing is refused and a stop is requested instead.
             if (busy) {
                 e.Cancel = true;
-                vg.stop.Cancel();
+                stopper.stop.Cancel();
                 return;
             }
-            if (dirty && MessageBox.Show(vh.win, "저장하지 않은 변경 내용을 버리고 닫을까요?", "작업 계획", MessageBoxButtons.YesNo) != DialogResult.Yes) e.Cancel = true;
+            if (dirty && MessageBox.Show(dialog.win, "저장하지 않은 변경 내용을 버리고 닫을까요?", "작업 계획", MessageBoxButtons.YesNo) != DialogResult.Yes) e.Cancel = true;
         }
     }
 }

@@ -16,7 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using LocalAI;
+using Message = LocalAI.Message;
 
 internal partial class Workspace : Form
 {
@@ -149,7 +149,7 @@ internal partial class Workspace : Form
         Controls.Add(root);
 
         models.Margin = new Padding(8, 8, 6, 0);
-        refresh = ActionButton("모델 찾기", async delegate { await Reload(); });
+        refresh = ActionButton("모델 찾기", async delegate { await LoadModels(models.Text); });
         // Resets only the conversation and the include box; open files and tabs stay as they are.
         clear = ActionButton("새 대화", delegate
         {
@@ -182,7 +182,7 @@ internal partial class Workspace : Form
         redo.Enabled = false;
         root.Controls.Add(Bar(planButton, ActionButton("프로젝트 검색", delegate { SearchProject(); }), ActionButton("프로젝트 메모", delegate { Notes(); }), ActionButton("작업 이력", delegate { ShowHistory(); }), redo, ActionButton("빌드 · 테스트 · Git", delegate { VerifyProject(); })), 0, 1);
         // Models are searched once, after the window first appears.
-        Shown += async delegate { await Reload(); };
+        Shown += async delegate { await LoadModels(models.Text); };
 
         FormClosing += delegate(object s, FormClosingEventArgs e)
         {
@@ -208,7 +208,7 @@ internal partial class Workspace : Form
             string selected = models.SelectedItem == null ? null : models.SelectedItem.ToString();
             status.Text = "PC에서 Gemma 4 모델을 찾는 중입니다.";
             models.Items.Clear();
-            List<string> found = await Task.Run(() => ModelRunner.Find(null));
+            string[] found = await LocalAI.ListModels();
             foreach (string name in found) models.Items.Add(name);
             if (models.Items.Count > 0) models.SelectedIndex = selected != null && models.Items.Contains(selected) ? models.Items.IndexOf(selected) : 0;
         }
@@ -288,7 +288,7 @@ internal partial class Workspace : Form
         int start = source.GetFirstCharIndexFromLine(source.GetLineFromCharIndex(source.SelectionStart));
         string prompt = input.Text.Trim(); if (prompt.Length == 0) prompt = "선택한 코드의 가장 안전한 작은 버그 하나를 수정해 줘.";
 
-        setBusy(true);
+        Progress(true);
         try
         {
             status.Text = "삭제가 거의 불가능한 형식으로 수정안을 준비하는 중입니다.";
@@ -298,7 +298,7 @@ internal partial class Workspace : Form
             Review(snapshot, start, snapshot.Display.Substring(start, source.SelectionLength), proposed);
         }
         catch (Exception e) { MessageBox.Show(this, e.Message, "수정안 준비 실패"); }
-        finally { if (!IsDisposed) setBusy(false); }
+        finally { if (!IsDisposed) Progress(false); }
     }
 
     /// <summary>
@@ -385,11 +385,11 @@ internal partial class Workspace : Form
         if (speaker == null && current != null && MessageBox.Show(this, "부팅 폴더에 쓰기 권한이 없어 이번 실행에서만 대화할 수 있습니다.\n영구 대화를 쓰려면 win-x64.exe 스크립트가 필요합니다.\n지금 진행할까요?", "이번 실행만 대화", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         // Selected code is attached only when the box is checked and something is selected.
         string prompt = ask + (!include.Checked || source.SelectionLength == 0 ? "" : "\n\n선택 코드:\n```\n" + source.SelectedText + "\n```");
-        append("나: " + ask, Color.FromArgb(28, 82, 58), false);
-        setBusy(true);
-        try { string reply = await runModel(prompt, true); append(reply, Color.Black, true); append("── 응답 완료 ──", Color.Teal, false); }
-        catch (Exception e) { append("실패: " + e.Message + "\r\n", Color.DarkRed, false); if (e.Message.Contains("조각났")) { speaker = null; narration.Text = "대화 복구"; } }
-        finally { setBusy(false); }
+        Append("나: " + ask, Color.FromArgb(28, 82, 58));
+        Progress(true);
+        try { string reply = await runModel(prompt, true); Append(reply, Color.Black); Append("── 응답 완료 ──", Color.Teal); }
+        catch (Exception e) { Append("실패: " + e.Message + "\r\n", Color.DarkRed); if (e.Message.Contains("조각났")) { speaker = null; narration.Text = "대화 복구"; } }
+        finally { Progress(false); }
     }
     /// <summary>
     /// Windows Forms and its common dialogs need the single-threaded apartment.
