@@ -214,7 +214,7 @@ internal partial class Workspace : Form
     /// The feed is a JSON array of releases whose "version" reads "1.8.0" or "v1.8.0"; the highest
     /// one wins.
     /// </summary>
-    static Version LatestVersion(string releases)
+    internal static Version LatestVersion(string releases)
     {
         Version latest = null;
         foreach (object item in (object[])new JavaScriptSerializer().DeserializeObject(releases))
