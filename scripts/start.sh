@@ -8,6 +8,6 @@ dotnet build "$top/GarneVia.slnx" -nologo -v q -clp:ErrorsOnly
 bash "$top/stubs/windows/prepare.sh"
 mono "$top/stubs/Ollama/bin/Debug/net48/Ollama.exe" >/dev/null 2>&1 &
 ollama=$!
-trap 'kill $ollama 2>/dev/null' EXIT
+trap 'kill $ollama 2>/dev/null || true' EXIT
 cd "$top/stubs/windows"
 PATH="$top/stubs/windows:$PATH" mono "$top/002_GarneViaStudio/bin/Debug/net48/GarneViaDesktop.exe"

@@ -8,7 +8,7 @@ bash "$top/stubs/windows/prepare.sh"
 log=$(mktemp)
 mono "$top/stubs/Ollama/bin/Debug/net48/Ollama.exe" >"$log" 2>&1 &
 ollama=$!
-trap 'kill $ollama 2>/dev/null; rm -f "$log"' EXIT
+trap 'kill $ollama 2>/dev/null || true; rm -f "$log"' EXIT
 for _ in $(seq 100); do grep -q listening "$log" && break; sleep 0.1; done
 runner=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe
 cd "$top/stubs/windows"
