@@ -209,6 +209,9 @@ internal sealed class Project
         public SourceEdit Doc;
         public string Relative;
         public int Line, Start, Length, Score;
+        /// A hit spans one line, so its first and last line are both Line.
+        public int FirstLine => Line;
+        public int LastLine => Line;
         public string Text;
         public override string ToString() => Relative + ":" + Line + "   " + Text;
     }

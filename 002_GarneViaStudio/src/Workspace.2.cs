@@ -248,8 +248,9 @@ internal partial class Workspace : Form
                 try
                 {
                     Read(doc.PathName); source.Select(hit.Start, hit.Length); source.ScrollToCaret();
-                    // The status bar shows the path and the hit's line number once Read returns.
-                    status.Text = doc.PathName + ":" + hit.Line;
+                    // The status bar shows the path and the hit's first line number once
+                    // Read returns.
+                    status.Text = doc.PathName + ":" + hit.FirstLine;
                 } catch (Exception error) { MessageBox.Show(dlg, error.Message); }
             };
             Button approve = ActionButton("체크한 코드 질문에 추가", delegate
@@ -259,17 +260,19 @@ internal partial class Workspace : Form
                 // further checked rows are dropped silently.
                 Project.Hit[] picked = hits.CheckedIndices.Cast<int>().Select(delegate (int i) { return index.Hits[i]; }).Take(9).ToArray();
                 SourceEdit[] all = picked.Select(delegate (Project.Hit j) { return j.Doc; }).ToArray();
-                // The span is inclusive, so a hit of one line always counts 1 and passes.
-                if (picked.Any(delegate (Project.Hit j) { return j.Line - j.Line + 1 > 350; })) { MessageBox.Show(dlg, "한 번에 350줄을 넘는 항목은 선택할 수 없습니다. 더 좁은 결과를 고르세요."); return; }
+                // The span is inclusive: FirstLine 10 to LastLine 359 counts 350 lines and passes,
+                // while LastLine 360 counts 351 and rejects the whole selection.
+                if (picked.Any(delegate (Project.Hit j) { return j.LastLine - j.FirstLine + 1 > 350; })) { MessageBox.Show(dlg, "한 번에 350줄을 넘는 항목은 선택할 수 없습니다. 더 좁은 결과를 고르세요."); return; }
                 // Every source file behind the selection is rehashed from disk, so copied text
                 // comes only from files whose bytes still match the cache.
                 if (all.Any(delegate (SourceEdit d) { return !d.IsCurrent(); })) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 새로고침하세요."); return; }
                 List<string> block = new List<string>();
-                // Each block starts with name:line-line followed by that line of the file.
-                // Line is one-based, so Line 10 copies line [9] of the split text.
+                // Each block starts with name:first-last followed by lines from Display.
+                // FirstLine is one-based, so FirstLine 10 and LastLine 12 copy Display lines [9]
+                // through [11].
                 for (int n = 0; n < picked.Length; ++n)
-                    block.Add(index.Name(all[n]) + ":" + picked[n].Line + "-" + picked[n].Line + "\n" +
-                        string.Join("\n", all[n].Display.Split('\n'), picked[n].Line - 1, picked[n].Line - picked[n].Line + 1));
+                    block.Add(index.Name(all[n]) + ":" + picked[n].FirstLine + "-" + picked[n].LastLine + "\n" +
+                        string.Join("\n", all[n].Display.Split('\n'), picked[n].FirstLine - 1, picked[n].LastLine - picked[n].FirstLine + 1));
                 // Setting DialogResult closes the search dialog, and only once InsertDraft
                 // accepted the text.
                 try { InsertDraft(string.Join("\n", block.ToArray())); dlg.DialogResult = DialogResult.OK; }

@@ -110,11 +110,7 @@ internal partial class Workspace : Form
             {
                 page = new BufferPage(new SourceEdit(full));
                 page.Editor.TextChanged += delegate { outlineTimer.Stop(); outlineTimer.Start(); };
-                page.Editor.SelectionChanged += delegate
-                {
-                    int line = page.Editor.GetLineFromCharIndex(page.Editor.SelectionStart);
-                    position.Text = "줄 " + (line + 1) + ", 열 " + (page.Editor.SelectionStart - page.Editor.GetFirstCharIndexFromLine(line) + 1);
-                };
+                page.Editor.SelectionChanged += delegate { ShowCaret(); };
                 tabs.TabPages.Add(page);
             }
             else if (!page.Dirty) page.Reload(new SourceEdit(full));
@@ -134,6 +130,16 @@ internal partial class Workspace : Form
         outlineTimer.Stop();
         symbols.Items.Clear();
         if (page != null) symbols.Items.AddRange(Outline(source.Text).ToArray());
+        ShowCaret();
+    }
+
+    /// <summary>Shows the active tab's caret line and column, and nothing when no tab is open.</summary>
+    void ShowCaret()
+    {
+        BufferPage page = ActivePage;
+        if (page == null) { position.Text = ""; return; }
+        int line = page.Editor.GetLineFromCharIndex(page.Editor.SelectionStart);
+        position.Text = "줄 " + (line + 1) + ", 열 " + (page.Editor.SelectionStart - page.Editor.GetFirstCharIndexFromLine(line) + 1);
     }
 
     /// <summary>
