@@ -85,6 +85,9 @@ public class SearchTests
             Assert.Equal("// invoice", ranked[2].Text);
             Assert.Single(RepoMap.RankRelevant(project, "invoice", 1));
             Assert.Empty(RepoMap.RankRelevant(project, "x", 30));
+            // A statement that returns or awaits a call declares nothing.
+            var symbols = RepoMap.ExtractSymbols(new SourceEdit(box.Write("src/Billing.cs", "class Billing {\n    public int Charge(int amount) {\n        return Compute(amount);\n    }\n    async Task Send() {\n        await Deliver(1);\n    }\n}\n")));
+            Assert.Equal(new[] { "Billing", "Charge", "Send" }, symbols.Select(s => s.Name));
         }
         Assert.Equal(new[] { "http", "parse", "parsehttpresponse", "parsehttpresponse_v2", "response", "v2" }, RepoMap.Tokenize("parseHTTPResponse_v2").OrderBy(t => t, StringComparer.Ordinal));
         Assert.Equal(new[] { "get", "getusername", "id", "name", "user", "user_id" }, RepoMap.Tokenize("user_id, getUserName!").OrderBy(t => t, StringComparer.Ordinal));

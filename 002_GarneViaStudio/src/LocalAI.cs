@@ -89,13 +89,14 @@ internal static class LocalAI {
             // Reading only the headers first lets the body be consumed line by line as it arrives.
             using (HttpResponseMessage response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)) {
                 response.EnsureSuccessStatusCode();
-                // Disposing the response on cancellation ends a pending read; the next check then
-                // throws a cancellation exception.
+                // Disposing the response on cancellation ends a pending read; whether that read
+                // fails or ends the stream, a cancellation exception is thrown.
                 using (CancellationTokenRegistration stop = token.Register(response.Dispose)) 
                 using (Stream stream = await response.Content.ReadAsStreamAsync())
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
                     JavaScriptSerializer serializer = Json();
                     string line;
+                    try {
                     while ((line = await reader.ReadLineAsync()) != null) {
                         token.ThrowIfCancellationRequested();
                         if (line.Length == 0) continue;
@@ -107,10 +108,12 @@ internal static class LocalAI {
                         // True means generation stopped at the length limit (num_predict 768).
                         if (chunk.done) { return chunk.done_reason == "length"; }
                     }
+                    } catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
                 }
             }
         }
         // Reached when the stream ends without a chunk marked done.
+        token.ThrowIfCancellationRequested();
         throw new IOException("답변 수신 중 연결이 끊겼습니다.");
     }
 }

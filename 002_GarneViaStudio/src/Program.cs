@@ -125,8 +125,8 @@ internal partial class Workspace : Form {
     Label help = Lbl("검색어를 입력하면 항목별 체크박스가 표시됩니다.", new Point(18,86), new Size(732,24)); dlg.Controls.Add(help);
     CheckedListBox hits = new CheckedListBox(); hits.CheckOnClick = true; hits.Location = new Point(18,117); hits.Width = 346; hits.Height = 382; dlg.Controls.Add(hits);
     RichTextBox preview = (RichTextBox)Box(false); preview.Location = new Point(378,117); preview.Size = new Size(372,382); dlg.Controls.Add(preview);
-    Button find = Btn("검색", new Point(54,17), new Size(78,27)); dlg.Controls.Add(find);
-    Button map = Btn("지도 찾기", new Point(138,17), new Size(92,27)); dlg.Controls.Add(map);
+    Button find = Btn("검색", new Point(548,17), new Size(78,27)); dlg.Controls.Add(find);
+    Button map = Btn("지도 찾기", new Point(632,17), new Size(92,27)); dlg.Controls.Add(map);
     Button important = Btn("중요 파일", new Point(18,516), new Size(84,30)); dlg.Controls.Add(important);
     Button mapOnly = Btn("보이는 줄만 추가", new Point(110,516), new Size(126,30)); dlg.Controls.Add(mapOnly);
     Button diff = Btn("선택 줄 미리보기", new Point(344,516), new Size(98,30)); dlg.Controls.Add(diff);
@@ -164,7 +164,7 @@ internal partial class Workspace : Form {
     mapOnly.Click += async delegate { busy = true; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = false; note.Text = "보이는 파일만 스캔 중…"; try { Project p = await Task.Run(delegate { return new Project(projectRoot).Scan(cancel.Token); }); var visible = hits.Items.OfType<Project.Hit>().Select(h => h.Relative).Where(pathName => p.Exists(pathName)).ToArray(); p = await Task.Run(() => p.WithLayout(visible)); index = p; note.Text = p.Status(); help.Text = "보이는 파일만 스캔했습니다. 전체 코드는 계속 검색할 수 있습니다."; string current = query.Text; if (!string.IsNullOrWhiteSpace(current)) { query.Text = ""; query.Text = current; } } catch (Exception ex) { note.Text = ex.Message; } finally { busy = false; mapOnly.Enabled = find.Enabled = map.Enabled = important.Enabled = add.Enabled = true; } };
     // Only checked hits are formatted into the reference block that is inserted as a draft.
     add.Click += delegate { if (hits.CheckedItems.Count == 0) { help.Text = "추가할 줄의 체크박스를 선택하세요."; return; } try { InsertDraft("참고 코드\n" + Project.Context(hits.CheckedItems.Cast<Project.Hit>())); dlg.Close(); } catch (Exception ex) { MessageBox.Show(dlg, ex.Message); } };
-    dlg.CancelButton = close; dlg.ShowDialog(this); cancel.Cancel();
+    dlg.CancelButton = close; dlg.ShowDialog(this); cancel.Cancel(); cancel.Dispose(); dlg.Dispose();
   }
 
   /// <summary>

@@ -72,12 +72,13 @@ internal static class RepoMap
     static readonly Regex CsDecl = new Regex(
         @"^\s*(?:public|private|protected|internal|static|sealed|abstract|partial|async|override|virtual|\s)*\b(class|struct|interface|enum|record)\s+([A-Za-z_]\w*)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(150));
     /// <summary>
-    /// Needs leading whitespace or modifiers, a return-type token, a name and a parameter list of
+    /// Needs leading whitespace or modifiers, a return-type token other than return or await (so a
+    /// statement that returns or awaits a call is no declaration), a name and a parameter list of
     /// up to 80 characters without ')'; a line like 'else if (ready)' captures 'if' as the name,
     /// which IsControlKeyword rejects.
     /// </summary>
     static readonly Regex CsMethod = new Regex(
-        @"^\s*(?:public|private|protected|internal|static|async|override|virtual|extern|unsafe|\s)+[\w<>\[\],\.\?]+\s+([A-Za-z_]\w*)\s*\(([^)]{0,80})\)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(150));
+        @"^\s*(?:public|private|protected|internal|static|async|override|virtual|extern|unsafe|\s)+(?!(?:return|await)\s)[\w<>\[\],\.\?]+\s+([A-Za-z_]\w*)\s*\(([^)]{0,80})\)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(150));
     static readonly Regex JsDecl = new Regex(
         @"^\s*(?:export\s+(?:default\s+)?)?(?:async\s+)?(function|class|interface|type)\s+([A-Za-z_$][\w$]*)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(150));
     static readonly Regex JsArrow = new Regex(

@@ -54,7 +54,7 @@ internal sealed class WorkPlan
         sb.AppendLine("계획 생성  " + Created);
         sb.AppendLine("보고서 작성  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
         sb.AppendLine().AppendLine("## 목표").AppendLine(Escape(Goal));
-        sb.AppendLine().AppendLine("## 사용자 확인 진행률  " + Completed.Count + " / " + Steps.Count + " (" + Percent + "%)");
+        sb.AppendLine().AppendLine("## 사용자 확인 진행률  " + Completed.Distinct().Count() + " / " + Steps.Count + " (" + Percent + "%)");
         for (int i = 0; i < Steps.Count; i++)
             sb.AppendLine((Completed.Contains(i) ? "- [x] " : "- [ ] ") + Escape(Steps[i]));
         sb.AppendLine().AppendLine("## 참고 파일");
@@ -100,7 +100,7 @@ internal sealed class WorkPlan
         finally { if (IO.File.Exists(temp)) IO.File.Delete(temp); }
     }
 
-    public static void Clear(string root) { IO.File.Delete(Destination(root)); }
+    public static void Clear(string root) { string path = Destination(root); if (IO.File.Exists(path)) IO.File.Delete(path); }
 
     public static WorkPlan Load(string root)
     {

@@ -186,7 +186,8 @@ internal partial class Workspace : Form
             });
             Button check = ActionButton("변경 점검", delegate { ReviewCommit(dlg); });
             // Loads the project index asynchronously, then reruns the current query so a refresh
-            // keeps results in view. Any error is written to the preview and cancels the token.
+            // keeps results in view. Any error is written to the preview and, unless the dialog is
+            // closing, to the main status line, and cancels the token.
             // The finally block then closes the dialog, so a failed scan ends the search session,
             // and the search button stays disabled after cancellation.
             scan = async delegate
@@ -201,7 +202,7 @@ internal partial class Workspace : Form
                         if (question.Length > 0) await search(hits.SelectedIndex);
                     }
                 }
-                catch (Exception error) { preview.Text = error.Message; cancel.Cancel(); }
+                catch (Exception error) { if (!cancel.IsCancellationRequested) status.Text = error.Message; preview.Text = error.Message; cancel.Cancel(); }
                 finally { preview.ReadOnly = true; if (cancel.IsCancellationRequested) { dlg.Close(); } search_button.Enabled = !cancel.IsCancellationRequested; busy = false; }
             };
             search = async delegate

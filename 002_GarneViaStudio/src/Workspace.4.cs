@@ -203,8 +203,10 @@ partial class Workspace : Form
                 // The same object is removed and reinserted at the same index so the list shows
                 // its text again after Range.
                 int at = list.SelectedIndex;
+                bool picked = list.GetItemChecked(at);
                 list.Items.RemoveAt(at);
                 list.Items.Insert(at, p);
+                list.SetItemChecked(at, picked);
                 list.SelectedIndex = at;
                 show();
                 info.Text = "선택한 범위 전체를 바꿉니다. 왼쪽에서 원본을 확인하세요.";

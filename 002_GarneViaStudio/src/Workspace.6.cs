@@ -258,7 +258,7 @@ internal partial class Workspace : Form
         public void RefreshCount()
         {
             progress.Value = context.plan.Percent;
-            count.Text = "완료 " + context.plan.Completed.Count + " / " + context.plan.Steps.Count + "   ·   " + context.plan.Percent + "%";
+            count.Text = "완료 " + context.plan.Completed.Distinct().Count() + " / " + context.plan.Steps.Count + "   ·   " + context.plan.Percent + "%";
         }
 
         /// <summary>

@@ -200,6 +200,9 @@ partial class Workspace : Form {
                 return;
             }
             if (dirty && MessageBox.Show(dialog.win, "저장하지 않은 변경 내용을 버리고 닫을까요?", "작업 계획", MessageBoxButtons.YesNo) != DialogResult.Yes) e.Cancel = true;
+            // A close that a stop request deferred and the user then declined leaves the window
+            // open, so later work gets a fresh stop token.
+            if (e.Cancel && stopper.stop.IsCancellationRequested) { stopper.stop.Dispose(); stopper.stop = new CancellationTokenSource(); }
         }
     }
 }

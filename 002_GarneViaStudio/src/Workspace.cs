@@ -286,16 +286,17 @@ internal partial class Workspace : Form
         if (!ReadyOnDisk()) return;
         SourceEdit snapshot = document;
         int start = source.GetFirstCharIndexFromLine(source.GetLineFromCharIndex(source.SelectionStart));
+        int length = source.SelectionStart + source.SelectionLength - start;
         string prompt = input.Text.Trim(); if (prompt.Length == 0) prompt = "선택한 코드의 가장 안전한 작은 버그 하나를 수정해 줘.";
 
         Progress(true);
         try
         {
             status.Text = "삭제가 거의 불가능한 형식으로 수정안을 준비하는 중입니다.";
-            string proposed = await runModel(prompt + "\n\n파일: " + snapshot.PathName + "\n선택한 " + (include.Checked ? "코드" : "시작 줄") + ":\n```\n" + snapshot.Display.Substring(start, source.SelectionLength) + "\n```", false);
+            string proposed = await runModel(prompt + "\n\n파일: " + snapshot.PathName + "\n선택한 " + (include.Checked ? "코드" : "시작 줄") + ":\n```\n" + snapshot.Display.Substring(start, length) + "\n```", false);
             // The same start and excerpt are passed on, so an approved edit replaces exactly the
             // text shown as the original.
-            Review(snapshot, start, snapshot.Display.Substring(start, source.SelectionLength), proposed);
+            Review(snapshot, start, snapshot.Display.Substring(start, length), proposed);
         }
         catch (Exception e) { MessageBox.Show(this, e.Message, "수정안 준비 실패"); }
         finally { if (!IsDisposed) Progress(false); }
