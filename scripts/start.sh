@@ -10,4 +10,4 @@ mono "$top/stubs/Ollama/bin/Debug/net48/Ollama.exe" >/dev/null 2>&1 &
 ollama=$!
 trap 'kill $ollama 2>/dev/null || true' EXIT
 cd "$top/stubs/windows"
-PATH="$top/stubs/windows:$PATH" mono "$top/002_GarneViaStudio/bin/Debug/net48/GarneViaDesktop.exe"
+PATH="$top/stubs/windows:$PATH" mono "$top/GarneViaStudio/bin/Debug/net48/GarneViaDesktop.exe"

@@ -8,7 +8,7 @@ public class SetupTests
 {
     // The test dll sits in tests/bin/Debug/net48; CodeBase keeps that place when the runner shadow-copies.
     static readonly string Top = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(SetupTests).Assembly.CodeBase).LocalPath), "..", "..", "..", ".."));
-    static readonly string SetupExe = Path.Combine(Top, "001_part", "bin", "Debug", "net48", "Setup.exe");
+    static readonly string SetupExe = Path.Combine(Top, "Setup", "bin", "Debug", "net48", "Setup.exe");
 
     static Process Start(string file, string arguments) =>
         Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true });
@@ -27,7 +27,7 @@ public class SetupTests
     [Fact]
     public void VerifyAcceptsTheEmbeddedAppAndRejectsAnyOtherFile()
     {
-        byte[] app = File.ReadAllBytes(Path.Combine(Top, "002_GarneViaStudio", "bin", "Debug", "net48", "GarneViaDesktop.exe"));
+        byte[] app = File.ReadAllBytes(Path.Combine(Top, "GarneViaStudio", "bin", "Debug", "net48", "GarneViaDesktop.exe"));
         using (var box = new Sandbox())
         {
             Assert.Equal(0, Exit(Verify(box.WriteBytes("same.exe", app))));
