@@ -427,7 +427,8 @@ internal partial class Workspace : Form
             // Saving starts disabled.
             Button save = ActionButton("체크한 수정안 승인 후 저장", null); save.Enabled = false;
             Button close = ActionButton("닫기", delegate { win.Close(); });
-            // ProposalDialog (Workspace.4.cs and Workspace.5.cs) holds the window's state and handlers.
+            // ProposalDialog (Workspace.SearchAndProposal.cs and Workspace.DialogHandlers.cs) holds
+            // the window's state and handlers.
             ProposalDialog dialog = new ProposalDialog { owner = this, plan = plan, win = win, stop = stop, goal = goal, list = list, left = left, right = right, info = info,
                 first = first, last = last, share = share, bounds = (FlowLayoutPanel)first.Parent, generate = generate, save = save, cancel = close };
             dialog.show = dialog.ShowSelected; dialog.adjust = dialog.ApplyRange;
@@ -489,8 +490,9 @@ internal partial class Workspace : Form
             Button close = ActionButton("닫기", delegate { dlg.Close(); });
             layout.Controls.Add(info, 0, 0); layout.Controls.Add(diff, 0, 1); layout.Controls.Add(message, 0, 2);
             layout.Controls.Add(Bar(approve, close), 0, 3);
-            // The holders of Workspace.5.cs read the staged state when the dialog appears, keep its
-            // raw fingerprint as expected and commit exactly that state after approval.
+            // The holders of Workspace.DialogHandlers.cs read the staged state when the dialog
+            // appears, keep its raw fingerprint as expected and commit exactly that state after
+            // approval.
             CommitReview review = new CommitReview { cancellation = new CommitCancellation { cancel = cancel }, window = new CommitWindow { win = dlg },
                 info = info, diff = diff, message = message, approve = approve, working = true, desk = this };
             dlg.FormClosing += delegate { cancel.Cancel(); };
