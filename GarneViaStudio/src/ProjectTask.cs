@@ -89,10 +89,10 @@ sealed class ProjectTask
     {
         if(string.IsNullOrWhiteSpace(message)||message.Contains("\0"))throw new IOException("커밋 메시지를 입력하세요.");
         var review=Staged(root,true);
-        var checked_=review.Run(token);
+        var staged=review.Run(token);
         // expected must be the Output of an earlier Staged(root,true).Run. A changed index, a
         // failed or truncated check, or an empty expectation all abort before committing.
-        if(checked_.ExitCode!=0||checked_.Truncated||string.IsNullOrWhiteSpace(expected)||checked_.Output!=expected)
+        if(staged.ExitCode!=0||staged.Truncated||string.IsNullOrWhiteSpace(expected)||staged.Output!=expected)
             throw new IOException("스테이징 내역이 변경됐거나 확인할 수 없습니다. 다시 검토하세요.");
         // Reuses review.Program, so the commit runs the same git executable that produced the
         // checked diff.
@@ -183,7 +183,7 @@ static class ScopeFinder
             string current=lines[n].Trim();
             if(python)
             {
-                if(System.Text.RegularExpressions.Regex.IsMatch(current,@"^(async\s+)?def\s+\w+\s*\("))
+                if(Regex.IsMatch(current,@"^(async\s+)?def\s+\w+\s*\("))
                 {
                     // The body ends at the last non-blank line indented deeper than the def. With
                     // a def at index 4 and indented lines up to 9, the result is {5,10}, accepted
@@ -227,7 +227,7 @@ static class ScopeFinder
                         // The matching brace must close at or after the focused line and be
                         // followed only by an optional ';' and a comment. A closing such as "});"
                         // therefore stops this candidate, and the upward search continues.
-                        if(k<line-1||!System.Text.RegularExpressions.Regex.IsMatch(text.Substring(i+1),@"^\s*;?\s*(?://.*)?$")){stop=true;break;}
+                        if(k<line-1||!Regex.IsMatch(text.Substring(i+1),@"^\s*;?\s*(?://.*)?$")){stop=true;break;}
                         return new[]{n+1,k+1};
                     }
                 }

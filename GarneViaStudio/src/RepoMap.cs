@@ -249,18 +249,18 @@ internal static class RepoMap
         var df = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in tokens) df[t] = 0;
         // Doc-level DF & average length
-        var docs = new List<string>(N);
-        var pathsL = new List<string>(N);
+        var texts = new List<string>(N);
+        var names = new List<string>(N);
         double totalLen = 0;
         for (int i = 0; i < N; i++)
         {
-            string dpath = project.Docs[i].Display;
+            string text = project.Docs[i].Display;
             string rel = project.Name(project.Docs[i]);
-            docs.Add(dpath); pathsL.Add(rel);
-            totalLen += Math.Max(1, dpath.Length);
+            texts.Add(text); names.Add(rel);
+            totalLen += Math.Max(1, text.Length);
             foreach (var t in tokens)
             {
-                if (dpath.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     rel.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0) df[t]++;
             }
         }
@@ -271,7 +271,7 @@ internal static class RepoMap
         for (int i = 0; i < N; i++)
         {
             var doc = project.Docs[i];
-            string dp = docs[i], rel = pathsL[i];
+            string text = texts[i], rel = names[i];
             double score = 0;
             int bestLine = 1, bestStart = 0, bestLen = 0;
             string bestText = "관련 파일";
@@ -290,13 +290,13 @@ internal static class RepoMap
                 int hits = 0, start = 0;
                 // Occurrences are counted without overlap and capped at 25, limiting how much one
                 // repeated token can add.
-                while (hits < 25 && (start = dp.IndexOf(t, start, StringComparison.OrdinalIgnoreCase)) >= 0)
+                while (hits < 25 && (start = text.IndexOf(t, start, StringComparison.OrdinalIgnoreCase)) >= 0)
                 { hits++; start += t.Length; }
                 if (hits == 0) continue;
                 // Term frequency is saturated and scaled by document length. Example: 3 hits in a
                 // document of average length give 6.6/4.2≈1.57, adding about 2.33 with the idf
                 // above.
-                double atf = hits * 2.2 / (hits + 1.2 * (0.25 + 0.75 * (dp.Length / avgl)));
+                double atf = hits * 2.2 / (hits + 1.2 * (0.25 + 0.75 * (text.Length / avgl)));
                 score += idf * atf;
             }
             // Documents with no match in name or body are left out.
@@ -309,20 +309,20 @@ internal static class RepoMap
             int lineNo = 0;
             // Walks the text line by line and counts how many distinct tokens appear within each
             // line's span.
-            for (int s = 0; s < dp.Length;)
+            for (int s = 0; s < text.Length;)
             {
-                int e = dp.IndexOf('\n', s); if (e < 0) e = dp.Length;
+                int e = text.IndexOf('\n', s); if (e < 0) e = text.Length;
                 int lineLen = e - s;
                 int hits = 0;
                 for (int k = 0; k < tokens.Length; k++)
                 {
-                    if (dp.IndexOf(tokens[k], s, lineLen, StringComparison.OrdinalIgnoreCase) >= 0) hits++;
+                    if (text.IndexOf(tokens[k], s, lineLen, StringComparison.OrdinalIgnoreCase) >= 0) hits++;
                 }
                 if (hits > bestLineHits)
                 {
                     bestLineHits = hits; bestLine = lineNo + 1;
                     bestStart = s; bestLen = lineLen;
-                    bestText = dp.Substring(s, Math.Min(130, lineLen));
+                    bestText = text.Substring(s, Math.Min(130, lineLen));
                 }
                 s = e + 1; lineNo++;
             }

@@ -20,7 +20,7 @@ internal partial class Workspace : Form
 {
     sealed partial class ProposalDialog
     {
-        public async void buildPlan(object sender, EventArgs e)
+        public async void GenerateDrafts(object sender, EventArgs e)
         {
             // Unapplied start/end line edits would make the drafts disagree with the range shown,
             // so generation waits until the range is applied.

@@ -36,7 +36,7 @@ partial class Workspace : Form
     {
         // A load requested while another operation runs is dropped, not queued.
         if (busy) return;
-        // Clearing index first makes search return early until the new project is assigned.
+        // Clearing index first makes Search return early until the new project is assigned.
         index = null; busy = true; hits.Items.Clear(); preview.Clear();
         note.Text = "소스 파일을 읽는 중…";
         Project loaded;
@@ -51,22 +51,22 @@ partial class Workspace : Form
         finally { busy = false; }
         if (host.dlg.IsDisposed) return;                        // 파일을 읽는 중 창을 닫은 경우
         index = loaded;
-        // Cached so search can append its count, e.g. Docs.Count 120 and Skipped 3 give "… · 120개
+        // Cached so Search can append its count, e.g. Docs.Count 120 and Skipped 3 give "… · 120개
         // 파일 · 읽기 제외 3개".
         stats = index.Branch + "   ·   " + index.Docs.Count + "개 파일" +
                     (index.Limited ? " (일부만 검색)" : "") + "   ·   읽기 제외 " + index.Skipped + "개";
         note.Text = stats;
-        if (query.TextLength > 0) await search(0);              // 이미 입력한 내용을 새 인덱스에 적용
+        if (query.TextLength > 0) await Search(0);              // 이미 입력한 내용을 새 인덱스에 적용
     }
 
     async void BuildIndexer() { query.Focus(); await scan(); }
-    async void search() { await search(0); }
+    async void Search() { await Search(0); }
 
     /// <summary>
     /// Find runs on a worker with local copies of the text and project, so a rebuild that replaces
     /// index cannot change the project mid-search.
     /// </summary>
-    async Task search(int mode)   // 1 = 관련 파일, 2 = 충돌·변경 점검, 그 외 = 전체 글자 찾기
+    async Task Search(int mode)   // 1 = 관련 파일, 2 = 충돌·변경 점검, 그 외 = 전체 글자 찾기
     {
         if (index == null || busy) return;
         // Disabling query prevents edits during the search, and busy blocks BuildIndex and other
@@ -97,7 +97,7 @@ partial class Workspace : Form
         // Example: a 1,000-character question fills the query with its first 256 characters, and a
         // 100-character one with all 100.
         if (query.TextLength == 0) query.Text = main.input.Text.Substring(0, Math.Min(main.input.TextLength, 256));
-        await search(1);
+        await Search(1);
     }
 
     async void Rescan() { await scan(); }
@@ -108,7 +108,7 @@ partial class Workspace : Form
         // Returning here means neither the rescan nor the check starts during another operation.
         if (busy) return;
         await scan();
-        if (!host.dlg.IsDisposed) await search(2);
+        if (!host.dlg.IsDisposed) await Search(2);
     }
 
     // 모든 수정안을 차례로 만든 뒤 파일 단위로 동시에 반영합니다.

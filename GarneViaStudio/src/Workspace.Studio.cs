@@ -292,7 +292,7 @@ internal partial class Workspace : Form
     /// <summary>
     /// The whole reply of the selected model; chat turns send the conversation history along.
     /// </summary>
-    async Task<string> runModel(string prompt, bool chat)
+    async Task<string> RunModel(string prompt, bool chat)
     {
         StringBuilder reply = new StringBuilder();
         await LocalAI.Chat(models.Text, chat ? history : new List<Message>(), prompt, delegate (string piece) { reply.Append(piece); }, CancellationToken.None);

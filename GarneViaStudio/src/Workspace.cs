@@ -195,7 +195,7 @@ internal partial class Workspace : Form
     }
 
     /// <summary>
-    /// Remembers the selected name, clears the list and runs ModelRunner.Find on a pool thread. It
+    /// Remembers the selected name, clears the list and runs LocalAI.ListModels on a pool thread. It
     /// then reselects that name if it is found again, or else the first item; if nothing is found
     /// the list stays empty. The refresh button is disabled meanwhile and re-enabled in finally,
     /// even on failure.
@@ -293,7 +293,7 @@ internal partial class Workspace : Form
         try
         {
             status.Text = "삭제가 거의 불가능한 형식으로 수정안을 준비하는 중입니다.";
-            string proposed = await runModel(prompt + "\n\n파일: " + snapshot.PathName + "\n선택한 " + (include.Checked ? "코드" : "시작 줄") + ":\n```\n" + snapshot.Display.Substring(start, length) + "\n```", false);
+            string proposed = await RunModel(prompt + "\n\n파일: " + snapshot.PathName + "\n선택한 " + (include.Checked ? "코드" : "시작 줄") + ":\n```\n" + snapshot.Display.Substring(start, length) + "\n```", false);
             // The same start and excerpt are passed on, so an approved edit replaces exactly the
             // text shown as the original.
             Review(snapshot, start, snapshot.Display.Substring(start, length), proposed);
@@ -388,7 +388,7 @@ internal partial class Workspace : Form
         string prompt = ask + (!include.Checked || source.SelectionLength == 0 ? "" : "\n\n선택 코드:\n```\n" + source.SelectedText + "\n```");
         Append("나: " + ask, Color.FromArgb(28, 82, 58));
         Progress(true);
-        try { string reply = await runModel(prompt, true); Append(reply, Color.Black); Append("── 응답 완료 ──", Color.Teal); }
+        try { string reply = await RunModel(prompt, true); Append(reply, Color.Black); Append("── 응답 완료 ──", Color.Teal); }
         catch (Exception e) { Append("실패: " + e.Message + "\r\n", Color.DarkRed); if (e.Message.Contains("조각났")) { speaker = null; narration.Text = "대화 복구"; } }
         finally { Progress(false); }
     }

@@ -3,8 +3,8 @@
  * "Desktop". Main picks the mode from the arguments and from where the running executable sits.
  * Install writes the resource and a copy of the running setup into Dir, registers an uninstall
  * entry under the current user, and creates shortcuts through WScript.Shell. When started from
- * SetupPath, the program copies itself to a uniquely named temp file and launches that copy with
- * /remove, so the copy can delete the installed files, including the one that launched it.
+ * UninstallPath, the program copies itself to a uniquely named temp file and launches that copy
+ * with /remove, so the copy can delete the installed files, including the one that launched it.
  */
 using System;
 using System.Diagnostics;
@@ -18,7 +18,7 @@ internal class Setup {
   const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarneViaCode";
   static string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarneVia Code", "Desktop");
   static string App = Path.Combine(Dir, "GarneViaDesktop.exe");
-  static string SetupPath = Path.Combine(Dir, "Uninstall.exe");
+  static string UninstallPath = Path.Combine(Dir, "Uninstall.exe");
   static string[] Links = {
     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "GarneVia Code.lnk"),
     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "GarneVia Code.lnk")
@@ -34,16 +34,16 @@ internal class Setup {
   static void Install() {
     Directory.CreateDirectory(Dir);
     Extract(App);
-    // This copy gives the uninstall entry an executable at SetupPath, and starting it from there
-    // leads Main into the removal branch.
-    File.Copy(Application.ExecutablePath, SetupPath, true);
+    // This copy gives the uninstall entry an executable at UninstallPath, and starting it from
+    // there leads Main into the removal branch.
+    File.Copy(Application.ExecutablePath, UninstallPath, true);
     using (RegistryKey uninstall = Registry.CurrentUser.CreateSubKey(Key)) {
       uninstall.SetValue("DisplayName", Title);
       uninstall.SetValue("DisplayVersion", "1.7.0");
       uninstall.SetValue("DisplayIcon", App);
       uninstall.SetValue("Publisher", "GarneVia");
       uninstall.SetValue("InstallLocation", Dir);
-      uninstall.SetValue("UninstallString", "\"" + SetupPath + "\" /uninstall");
+      uninstall.SetValue("UninstallString", "\"" + UninstallPath + "\" /uninstall");
       uninstall.SetValue("NoModify", 1);
       uninstall.SetValue("NoRepair", 1);
     }
@@ -65,7 +65,7 @@ internal class Setup {
       // pointing elsewhere is kept.
       if (File.Exists(link) && string.Equals((string)shell.CreateShortcut(link).TargetPath, App, StringComparison.OrdinalIgnoreCase)) File.Delete(link);
     }
-    File.Delete(App); File.Delete(SetupPath);
+    File.Delete(App); File.Delete(UninstallPath);
     // Dir is deleted only when empty, so any other files in it keep the folder in place.
     if (Directory.Exists(Dir) && Directory.GetFileSystemEntries(Dir).Length == 0) Directory.Delete(Dir);
     // Passing false means an already-missing key raises no exception.
@@ -84,14 +84,14 @@ internal class Setup {
         }
         return 0;
       }
-      if (string.Equals(Application.ExecutablePath, SetupPath, StringComparison.OrdinalIgnoreCase)) {
+      if (string.Equals(Application.ExecutablePath, UninstallPath, StringComparison.OrdinalIgnoreCase)) {
         if (!Ask("GarneVia Code와 바로가기를 제거하시겠습니까?")) return 0;
         string temp = Path.Combine(Path.GetTempPath(), "GarneVia-Remove-" + Guid.NewGuid().ToString("N") + ".exe");
-        File.Copy(SetupPath, temp);
+        File.Copy(UninstallPath, temp);
         Process.Start(temp, "/remove");
       } else if (args.Length == 1 && args[0] == "/remove") {
         // Only an executable named with the temp-copy prefix may remove; the one-second sleep
-        // gives the launching setup time to exit so SetupPath can be deleted.
+        // gives the launching setup time to exit so UninstallPath can be deleted.
         if (!Path.GetFileName(Application.ExecutablePath).StartsWith("GarneVia-Remove-")) return 1;
         System.Threading.Thread.Sleep(1000); Remove();
       } else if (Ask("현재 사용자 계정에 GarneVia Code를 설치하시겠습니까?\n\n" + Dir + "\n\n바탕 화면과 시작 메뉴의 GarneVia Code 바로가기를 만들거나 갱신합니다. 로컬 채팅에는 Ollama와 로컬 모델이 필요합니다. 설치 전 실행 중인 GarneVia Code를 닫아 주세요.")) {
