@@ -76,7 +76,7 @@ static class HistoryVault
     {
         int n=reader.ReadInt32();
         // A negative or over-512 KiB length is rejected as corrupt before any buffer is read.
-        if(n<0||n>512*1024)throw new InvalidDataException();
+        if(n<0||n>SourceEdit.Limit)throw new InvalidDataException();
         byte[] data=reader.ReadBytes(n);
         if(data.Length!=n)throw new EndOfStreamException();
         return data;
@@ -87,8 +87,7 @@ static class HistoryVault
         if(!File.Exists(location))throw new IOException("이 프로젝트에 보관한 이력이 없습니다.");
         if(new FileInfo(location).Length>64*1024*1024L)throw new InvalidDataException();
         var result=new List<Journal.Entry>();
-        byte[] protectedData=File.ReadAllBytes(location);
-        using(var payload=new MemoryStream(ProtectedData.Unprotect(protectedData,Scope(root),DataProtectionScope.CurrentUser)))
+        using(var payload=new MemoryStream(ProtectedData.Unprotect(File.ReadAllBytes(location),Scope(root),DataProtectionScope.CurrentUser)))
         using(var r=new BinaryReader(payload,Encoding.UTF8))
         {
             int count=r.ReadInt32();

@@ -34,8 +34,7 @@ internal static class LocalAI {
         using (HttpResponseMessage response = await Client.GetAsync("api/tags", timeout.Token))
         {
             response.EnsureSuccessStatusCode();
-            JavaScriptSerializer serializer = Json();
-            Catalog catalog = serializer.Deserialize<Catalog>(await response.Content.ReadAsStringAsync());
+            Catalog catalog = Json().Deserialize<Catalog>(await response.Content.ReadAsStringAsync());
             // Names containing "cloud" or carrying remote fields are dropped. Sorting on booleans
             // puts true first, and the sort is stable. For example, [llama3, qwen3-4b-q4,
             // GarneVia-Qwen3-4B:latest] becomes [GarneVia-Qwen3-4B:latest, qwen3-4b-q4, llama3].
@@ -45,7 +44,7 @@ internal static class LocalAI {
     /// <summary>
     /// The public fields become the role and content keys of each chat message.
     /// </summary>
-    public class Message { public string role; public string content; public Message() {} public Message(string r, string c) { role = r; content = c; } }
+    public class Message { public string role; public string content; public Message() {} public Message(string role, string content) { this.role = role; this.content = content; } }
     private class Chunk { public Message message { get; set; } public bool done { get; set; } public string done_reason { get; set; } public string error { get; set; } }
     public static async Task<bool> Chat(string model, List<Message> history, string question,
         Action<string> write, CancellationToken token, bool edit = false) {
@@ -53,8 +52,7 @@ internal static class LocalAI {
         // throws before any chat request is sent.
         using (HttpResponseMessage showResponse = await Client.PostAsync("api/show", Body(new { model = model }), token)) {
             showResponse.EnsureSuccessStatusCode();
-            JavaScriptSerializer serializer = Json();
-            Dictionary<string, object> info = serializer.Deserialize<Dictionary<string, object>>(await showResponse.Content.ReadAsStringAsync());
+            Dictionary<string, object> info = Json().Deserialize<Dictionary<string, object>>(await showResponse.Content.ReadAsStringAsync());
             if (info.ContainsKey("remote_model") || info.ContainsKey("remote_host") || !info.ContainsKey("model_info")) {
                 throw new InvalidOperationException("로컬 모델 파일을 확인할 수 없습니다. 다른 모델을 선택하세요.");
             }

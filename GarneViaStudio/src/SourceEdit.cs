@@ -21,7 +21,7 @@ internal sealed class SourceEdit {
     /// kept as a U+FEFF char in original, so it survives GetBytes.
     /// </summary>
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
-    const int Limit = 512 * 1024;
+    internal const int Limit = 512 * 1024;
     readonly string original;
     /// <summary>
     /// Either 0 or 1; Display and all view positions start after this many raw chars.
@@ -130,14 +130,13 @@ internal sealed class SourceEdit {
     public static async Task<string> Suggest(string model, string goal, string selection,
             CancellationToken token) {
         var response = new StringBuilder();
-        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
         string prompt = "Task: " + goal + "\nSelected code: " + selection
             + "\nOutput only a JSON object with one key named replacement.";
         bool truncated = await LocalAI.Chat(model, new List<LocalAI.Message>(), prompt,
             chunk => response.Append(chunk), token, true);
         token.ThrowIfCancellationRequested();
         if (truncated) throw new IOException("제안이 잘렸습니다. 선택 범위를 줄여 주세요.");
-        var body = serializer.Deserialize<Dictionary<string, object>>(response.ToString());
+        var body = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(response.ToString());
         if (body == null || body.Count != 1 || !body.ContainsKey("replacement")
             || !(body["replacement"] is string)) throw new IOException("수정안을 읽지 못했습니다. 다시 요청해 주세요.");
         string replacement = (string)body["replacement"];

@@ -3,8 +3,7 @@
  * local server, streams chat answers, requests rewrites of selected code, and runs a modal project
  * search. The field pending is the shared single-flight guard. AskAsync and RewriteSelectionAsync
  * refuse to start while it is set, and each clears it in its finally block. Chat turns accumulate
- * in history. Source selections are attached to one prompt only and are never stored there. Loaded
- * awaits the project scan before it hands focus to the input box.
+ * in history. Source selections are attached to one prompt only and are never stored there.
  */
 using System;
 using System.Collections.Generic;
@@ -55,7 +54,7 @@ internal partial class Workspace : Form {
   /// The prompt appears only when HasDrafts is true, and its default button is No. An in-flight
   /// model request is cancelled once closing goes ahead.
   /// </summary>
-  void Close(object s, FormClosingEventArgs e) { if (HasDrafts && MessageBox.Show(this, "저장하지 않은 탭을 모두 닫을까요?", "작업실 종료", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { e.Cancel = true; return; } if (pending != null) pending.Cancel(); }
+  void WorkspaceClosing(object s, FormClosingEventArgs e) { if (HasDrafts && MessageBox.Show(this, "저장하지 않은 탭을 모두 닫을까요?", "작업실 종료", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { e.Cancel = true; return; } if (pending != null) pending.Cancel(); }
 
   /// <summary>
   /// The previous model name is kept so it can be reselected. IndexOf returns -1 when that name is
@@ -124,7 +123,7 @@ internal partial class Workspace : Form {
     Label note = Lbl("", new Point(452,55), new Size(298,22)); dlg.Controls.Add(note);
     Label help = Lbl("검색어를 입력하면 항목별 체크박스가 표시됩니다.", new Point(18,86), new Size(732,24)); dlg.Controls.Add(help);
     CheckedListBox hits = new CheckedListBox(); hits.CheckOnClick = true; hits.Location = new Point(18,117); hits.Width = 346; hits.Height = 382; dlg.Controls.Add(hits);
-    RichTextBox preview = (RichTextBox)Box(false); preview.Location = new Point(378,117); preview.Size = new Size(372,382); dlg.Controls.Add(preview);
+    RichTextBox preview = Box(false); preview.Location = new Point(378,117); preview.Size = new Size(372,382); dlg.Controls.Add(preview);
     Button find = Btn("검색", new Point(548,17), new Size(78,27)); dlg.Controls.Add(find);
     Button map = Btn("지도 찾기", new Point(632,17), new Size(92,27)); dlg.Controls.Add(map);
     Button important = Btn("중요 파일", new Point(18,516), new Size(84,30)); dlg.Controls.Add(important);

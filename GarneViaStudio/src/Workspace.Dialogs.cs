@@ -145,7 +145,6 @@ internal partial class Workspace : Form
         using (Form dlg = Window("프로젝트 검색  ·  " + projectRoot))
         using (CancellationTokenSource cancel = new CancellationTokenSource())
         {
-            FormClosingEventHandler closing = null;
             TableLayoutPanel layout = PanelRows(52, 32, -45, -55, 45, 52); dlg.Controls.Add(layout);
             TextBox query = new TextBox { Width = 270, Margin = new Padding(3, 8, 8, 0), MaxLength = 256 };
             TextBox replace = new TextBox { Width = 150, Margin = new Padding(3, 8, 6, 0), MaxLength = 256 };
@@ -159,18 +158,18 @@ internal partial class Workspace : Form
             // buttons capture them early.
             Func<int, Task> search = null;
             Func<Task> scan = null;
-            // Closing the dialog cancels the token, which stops a running OpenAsync or
+            // Closing the dialog cancels the token, which stops a running Scan or
             // HighlightAsync; the token source is disposed only after ShowDialog returns.
-            dlg.FormClosing += closing = delegate { cancel.Cancel(); };
+            dlg.FormClosing += delegate { cancel.Cancel(); };
             dlg.Shown += delegate { scan(); };
-            Button search_button = ActionButton("검색", delegate { search(hits.SelectedIndex); });
-            dlg.AcceptButton = search_button;
-            Button group_test = ActionButton("관련 코드 추천", delegate
+            Button searchButton = ActionButton("검색", delegate { search(hits.SelectedIndex); });
+            dlg.AcceptButton = searchButton;
+            Button related = ActionButton("관련 코드 추천", delegate
             {
                 if (index == null) return;
                 // The seed is the selected hit's text if a row is selected, otherwise the main
                 // editor's selection. Seeds over 5,000 characters are cut to 5,000 plus an
-                // ellipsis in the goal text, while RelatedGroup receives the full seed.
+                // ellipsis in the goal text, while RankRelevant receives the full seed.
                 string seed = hits.SelectedIndex >= 0 ? hits.SelectedItem.ToString() : source.SelectedText;
                 if (string.IsNullOrWhiteSpace(seed)) { help.Text = "검색할 기준 심볼이나 코드 줄을 선택하세요."; return; }
                 string goal = "선택된 기준 코드와 같은 흐름·패턴·스타일을 사용하는 코드를 찾고, 7개 안팎의 관련 파일을 함께 고칠 계획을 세워 줘.\n기준 코드:\n" + (seed.Length > 5000 ? seed.Substring(0, 5000) + "\n…" : seed);
@@ -192,25 +191,22 @@ internal partial class Workspace : Form
             // and the search button stays disabled after cancellation.
             scan = async delegate
             {
-                busy = true; search_button.Enabled = false; note.Text = "소스 파일을 찾고 있습니다…"; hits.Items.Clear();
+                busy = true; searchButton.Enabled = false; note.Text = "소스 파일을 찾고 있습니다…"; hits.Items.Clear();
                 try
                 {
                     index = await Task.Run(() => new Project(projectRoot).Scan(cancel.Token));
-                    {
-                        stats = "  ·  " + index.Docs.Count + "편, " + index.TotalLines + "줄"; note.Text = index.Root + stats;
-                        string question = query.Text.Trim();
-                        if (question.Length > 0) await search(hits.SelectedIndex);
-                    }
+                    stats = "  ·  " + index.Docs.Count + "편, " + index.TotalLines + "줄"; note.Text = index.Root + stats;
+                    if (query.Text.Trim().Length > 0) await search(hits.SelectedIndex);
                 }
                 catch (Exception error) { if (!cancel.IsCancellationRequested) status.Text = error.Message; preview.Text = error.Message; cancel.Cancel(); }
-                finally { preview.ReadOnly = true; if (cancel.IsCancellationRequested) { dlg.Close(); } search_button.Enabled = !cancel.IsCancellationRequested; busy = false; }
+                finally { preview.ReadOnly = true; if (cancel.IsCancellationRequested) { dlg.Close(); } searchButton.Enabled = !cancel.IsCancellationRequested; busy = false; }
             };
             search = async delegate
             {
                 // With no index yet, a scan is started unless one is already running; the scan
                 // reruns the query itself when it finishes, so this call just returns.
                 if (index == null) { if (!busy) await scan(); return; }
-                search_button.Enabled = false; preview.Clear(); hits.Items.Clear();
+                searchButton.Enabled = false; preview.Clear(); hits.Items.Clear();
                 try
                 {
                     // Each hit is appended through the callback; the handlers below look up
@@ -223,9 +219,9 @@ internal partial class Workspace : Form
                     });
                 }
                 catch (Exception error) { help.Text = error.Message; }
-                finally { search_button.Enabled = true; }
+                finally { searchButton.Enabled = true; }
             };
-            layout.Controls.Add(Bar(query, search_button, group_test, refresh, check), 0, 0);
+            layout.Controls.Add(Bar(query, searchButton, related, refresh, check), 0, 0);
             layout.Controls.Add(note, 0, 1);
             layout.Controls.Add(hits, 0, 2);
             layout.Controls.Add(preview, 0, 3);
@@ -242,9 +238,9 @@ internal partial class Workspace : Form
             {
                 if (index == null || hits.SelectedIndex < 0) return;
                 Project.Hit hit = index.Hits[hits.SelectedIndex]; SourceEdit doc = hit.Doc;
-                // Before opening, the file must still exist and its current bytes must hash to the
-                // cached BaseHash; any edit since the index was built forces a refresh instead of
-                // jumping to a stale line.
+                // Before opening, the file must still exist and its current bytes must match the
+                // bytes it was read from; any edit since the index was built forces a refresh
+                // instead of jumping to a stale line.
                 if (!doc.IsCurrent()) { MessageBox.Show(dlg, "검색 캐시가 디스크와 맞지 않습니다. 먼저 새로고침하세요."); return; }
                 try
                 {
@@ -435,7 +431,7 @@ internal partial class Workspace : Form
             list.SelectedIndexChanged += dialog.SelectionChanged;
             first.ValueChanged += dialog.FirstChanged; last.ValueChanged += dialog.LastChanged;
             apply.Click += dialog.ApplyLines; suggest.Click += dialog.ApplyFunction;
-            generate.Click += dialog.buildPlan; save.Click += dialog.Save;
+            generate.Click += dialog.GenerateDrafts; save.Click += dialog.Save;
             right.TextChanged += dialog.DraftEdited;
             win.FormClosing += dialog.Closing;
             // Closing the window cancels stop, whose lifetime matches this dialog.

@@ -1,3 +1,5 @@
+using System.Linq;
+
 internal partial class Workspace : System.Windows.Forms.Form
 {
     private void Planner()
@@ -202,11 +204,11 @@ internal partial class Workspace : System.Windows.Forms.Form
 
     public static string SpokenText(string value)
     {
-        string a = System.Text.RegularExpressions.Regex.Replace(value, "\\x60\\x60\\x60[\\s\\S]*?(?:\\x60\\x60\\x60|$)", " 코드 블록은 화면에서 확인하세요. ");
-        a = System.Text.RegularExpressions.Regex.Replace(a, "https?://\\S+", " 링크 ");
-        a = System.Text.RegularExpressions.Regex.Replace(a, "[\\x60*#]+", " ");
-        a = System.Text.RegularExpressions.Regex.Replace(a, "\\s+", " ").Trim();
-        return a.Substring(0, System.Math.Min(4000, a.Length));
+        string text = System.Text.RegularExpressions.Regex.Replace(value, "\\x60\\x60\\x60[\\s\\S]*?(?:\\x60\\x60\\x60|$)", " 코드 블록은 화면에서 확인하세요. ");
+        text = System.Text.RegularExpressions.Regex.Replace(text, "https?://\\S+", " 링크 ");
+        text = System.Text.RegularExpressions.Regex.Replace(text, "[\\x60*#]+", " ");
+        text = System.Text.RegularExpressions.Regex.Replace(text, "\\s+", " ").Trim();
+        return text.Substring(0, System.Math.Min(4000, text.Length));
     }
 
     private static object Voice()
@@ -261,10 +263,7 @@ internal partial class Workspace : System.Windows.Forms.Form
             // instead.
             string text = log.SelectionLength > 0
                 ? log.SelectedText
-                : System.Linq.Enumerable.LastOrDefault(
-                    System.Linq.Enumerable.Select(
-                        System.Linq.Enumerable.Where(history, m => m.role == "assistant"),
-                        m => m.content));
+                : history.Where(m => m.role == "assistant").Select(m => m.content).LastOrDefault();
             if (string.IsNullOrWhiteSpace(text))
             {
                 status.Text = "답변을 받은 뒤 누르거나 대화창에서 읽을 문장을 선택하세요.";
