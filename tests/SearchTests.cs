@@ -20,6 +20,7 @@ public class SearchTests
             box.Write("src/orderService.js", Order);
             box.Write("src/cart.js", "const { calcTotal } = require('./orderService');\nfunction cartTotal(cart) {\n  return calcTotal(cart.items);\n}\n");
             box.Write("notes.txt", "Shopping list: milk, eggs.\n");
+            box.Write("src/Billing.cs", "class Billing { }\n");
             Project index = new Project(box.Root).Scan(CancellationToken.None);
             // The dialog lists each hit as it arrives and later looks it up in Hits by row.
             var rows = new List<Project.Hit>();
@@ -30,8 +31,9 @@ public class SearchTests
             Assert.Equal(new[] { "  1  // order service", "▶ 2  function calcTotal(items) {", "  3    let total = 0;" }, preview.Split('\n').Take(3));
             Assert.Equal(5, preview.Split('\n').Length);
             Assert.Equal("src/cart.js:3\n  return calcTotal(cart.items);\nsrc/orderService.js:2\nfunction calcTotal(items) {", Project.Context(new[] { rows[1], rows[2] }));
-            // "관련 코드 추천" ranks files for the selected row and hands them to the AI edit plan.
-            Project.Hit[] related = RepoMap.RankRelevant(index, rows[2].ToString(), 6).ToArray();
+            // "관련 코드 추천" ranks files for the selected row and hands them to the AI edit plan;
+            // src/Billing.cs shares only the row's path and is left out.
+            Project.Hit[] related = index.RelatedGroup(rows[2].ToString());
             Assert.Equal(new[] { "src/orderService.js", "src/cart.js" }, related.Select(h => h.Relative));
             Assert.Equal(new[] { "src/orderService.js  ·  2행", "src/cart.js  ·  1행" }, Proposal.Plan(related).Select(p => p.ToString()));
         }

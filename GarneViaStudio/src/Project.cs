@@ -110,6 +110,12 @@ internal sealed class Project
     public List<Hit> Find(string term, int mode) => mode == 1 ? RepoMap.RankRelevant(this, term, 30) : mode == 2 ? Inspect() : Find(term, false);
 
     /// <summary>
+    /// The ranked files whose best line carries code, at most the 6 that Proposal.Plan takes; a
+    /// file that matches the seed only by its name is left out.
+    /// </summary>
+    public Hit[] RelatedGroup(string seed) => RepoMap.RankRelevant(this, seed, Docs.Count).Where(h => h.Length > 0).Take(6).ToArray();
+
+    /// <summary>
     /// Conflict markers are listed before trailing spaces or tabs. Display has no '\r', so a CRLF
     /// line is not mistaken for trailing whitespace.
     /// </summary>

@@ -169,11 +169,11 @@ internal partial class Workspace : Form
                 if (index == null) return;
                 // The seed is the selected hit's text if a row is selected, otherwise the main
                 // editor's selection. Seeds over 5,000 characters are cut to 5,000 plus an
-                // ellipsis in the goal text, while RankRelevant receives the full seed.
+                // ellipsis in the goal text, while RelatedGroup receives the full seed.
                 string seed = hits.SelectedIndex >= 0 ? hits.SelectedItem.ToString() : source.SelectedText;
                 if (string.IsNullOrWhiteSpace(seed)) { help.Text = "검색할 기준 심볼이나 코드 줄을 선택하세요."; return; }
                 string goal = "선택된 기준 코드와 같은 흐름·패턴·스타일을 사용하는 코드를 찾고, 7개 안팎의 관련 파일을 함께 고칠 계획을 세워 줘.\n기준 코드:\n" + (seed.Length > 5000 ? seed.Substring(0, 5000) + "\n…" : seed);
-                try { ReviewMany(dlg, RepoMap.RankRelevant(index, seed, 6).ToArray(), goal); }
+                try { ReviewMany(dlg, index.RelatedGroup(seed), goal); }
                 catch (Exception error) { MessageBox.Show(dlg, error.Message); }
             });
             Button refresh = ActionButton("새로고침", delegate

@@ -4,7 +4,7 @@
  * OpenFolder fills a file tree that is expanded lazily. SuggestEdit sends a selected excerpt to
  * the model and hands the reply to Review, a side-by-side dialog whose approval saves through the
  * journal and reloads the page from disk. Step undoes or redoes journal entries, and UpdateCurrent
- * rereads the open file when an entry touched it. A non-null pending blocks folder opening, edits
+ * rereads the open tabs an entry touched. A non-null pending blocks folder opening, edits
  * and history steps.
  */
 using System;
@@ -415,8 +415,11 @@ internal partial class Workspace : Form
     void UpdateCurrent(Journal.Entry entry, string action = "저장")
     {
         TrackChange(entry, action);
-        // Rereads the open document only when a change in the entry names its path, compared
-        // case-insensitively, so the editor matches disk.
+        // Reloads every other open tab without a draft whose path a change in the entry names,
+        // then rereads the open document when the entry names it, paths compared
+        // case-insensitively, so the editors match disk.
+        foreach (BufferPage page in tabs.TabPages.Cast<BufferPage>().Where(p => p != ActivePage && !p.Dirty && entry.Changes.Any(c => c.FileName.Equals(p.Snapshot.PathName, StringComparison.OrdinalIgnoreCase))))
+            page.Reload(new SourceEdit(page.Snapshot.PathName));
         if (document != null && entry.Changes.Any(c => c.FileName.Equals(document.PathName, StringComparison.OrdinalIgnoreCase)))
             Read(document.PathName);
         HistoryButtons();
